@@ -1,0 +1,3 @@
+namespace RenleBex.WinAdapters;
+
+public sealed record TunnelPeerStatus(long LastHandshakeUnixSeconds, long RxBytes, long TxBytes);

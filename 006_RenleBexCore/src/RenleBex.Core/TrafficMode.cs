@@ -1,0 +1,8 @@
+namespace RenleBex.Core;
+
+public enum TrafficMode
+{
+    FullVpn = 0,
+    SmartBypass = 1,
+    Gaming = 2,
+}

@@ -1,0 +1,7 @@
+namespace RenleBex.Core.Transport;
+
+public enum TransportFallbackMode
+{
+    AwgOnly = 0,
+    AwgThenVlessReality = 1,
+}

@@ -1,0 +1,7 @@
+namespace RenleBex.Core.Transport;
+
+public enum TransportKind
+{
+    AmneziaWg = 0,
+    VlessReality = 1,
+}

@@ -1,0 +1,7 @@
+namespace RenleBex.Core.Transport;
+
+public enum TransportSecurity
+{
+    Encrypted = 0,
+    Cleartext = 1,
+}

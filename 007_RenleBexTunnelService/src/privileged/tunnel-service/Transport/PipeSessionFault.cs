@@ -1,0 +1,8 @@
+namespace RenleBex.TunnelService.Transport;
+
+public enum PipeSessionFault
+{
+    MalformedClient,
+    ClientDisconnected,
+    ProcessingFailure
+}

@@ -1,0 +1,9 @@
+namespace RenleBex.DesignSystem.Controls;
+
+public enum TallabexChartState
+{
+    Empty,
+    Loading,
+    Ready,
+    Error
+}

@@ -1,0 +1,9 @@
+namespace RenleBex.DesignSystem.Controls;
+
+public sealed class TallabexSectionHeader : TallabexActionInfoControl
+{
+    public TallabexSectionHeader()
+    {
+        DefaultStyleKey = typeof(TallabexSectionHeader);
+    }
+}
