@@ -89,13 +89,13 @@ public sealed class InMemoryVpnRepository : IVpnRepository, IDisposable
                             ConnectionState = ConnectionState.Connected,
                             SelectedServer = new ServerSummary("demo", "Demo gateway", null, 24, false),
                             Metrics = new ConnectionMetrics(
-                                PingMilliseconds: 24,
-                                ReliabilityPercent: 97,
-                                Duration: TimeSpan.FromSeconds(1),
-                                BytesSent: 0,
-                                BytesReceived: 0,
-                                PingTrend: new[] { 28.0, 26.0, 25.0, 24.0 },
-                                ReliabilityTrend: new[] { 92.0, 94.0, 96.0, 97.0 })
+                                LatencyMs: 24,
+                                RouteQualityPercent: 97,
+                                SessionTime: TimeSpan.FromSeconds(1),
+                                UploadedBytes: 0,
+                                DownloadedBytes: 0,
+                                LatencySamples: new[] { 28.0, 26.0, 25.0, 24.0 },
+                                QualitySamples: new[] { 92.0, 94.0, 96.0, 97.0 })
                             });
                     }
                 }
@@ -112,7 +112,7 @@ public sealed class InMemoryVpnRepository : IVpnRepository, IDisposable
                 if (ReferenceEquals(activeConnection, connection))
                 {
                     activeConnection = null;
-                    CommitLocked(current with { ConnectionState = ConnectionState.NotConnected });
+                    CommitLocked(current with { ConnectionState = ConnectionState.Disconnected });
                 }
             }
             callerCancellation.Dispose();
@@ -141,7 +141,7 @@ public sealed class InMemoryVpnRepository : IVpnRepository, IDisposable
             ObjectDisposedException.ThrowIf(disposed, this);
             activeConnection?.Cancel();
             activeConnection = null;
-            CommitLocked(current with { ConnectionState = ConnectionState.NotConnected });
+            CommitLocked(current with { ConnectionState = ConnectionState.Disconnected });
         }
         DrainNotifications();
         return Task.CompletedTask;
@@ -222,7 +222,7 @@ public sealed class InMemoryVpnRepository : IVpnRepository, IDisposable
             disposed = true;
             if (current.ConnectionState is ConnectionState.Connecting or ConnectionState.Disconnecting)
             {
-                CommitLocked(current with { ConnectionState = ConnectionState.NotConnected });
+                CommitLocked(current with { ConnectionState = ConnectionState.Disconnected });
             }
         }
         DrainNotifications();

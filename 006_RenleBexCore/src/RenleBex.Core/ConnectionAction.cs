@@ -7,4 +7,6 @@ public enum ConnectionAction
     Cancel = 2,
     Disconnect = 3,
     Retry = 4,
+    AddSubscription = 5,
+    Renew = 6,
 }

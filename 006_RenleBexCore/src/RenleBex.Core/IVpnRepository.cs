@@ -26,7 +26,7 @@ public interface IVpnRepository
     Task LoadServerCatalogAsync(CancellationToken cancellationToken = default)
         => Task.CompletedTask;
 
-    void SelectServer(string serverId)
+    void SelectServer(string? serverId)
     {
     }
 

@@ -5,4 +5,6 @@ public enum TrafficMode
     FullVpn = 0,
     SmartBypass = 1,
     Gaming = 2,
+    IncludeListed = 3,
+    ExcludeListed = 4,
 }

@@ -15,7 +15,7 @@ public sealed record NetworkObservation(
     DateTimeOffset ObservedAt,
     TimeSpan FreshFor,
     ObservationConfidence Confidence,
-    string UnavailableReason)
+    string? UnavailableReason)
 {
     private static readonly Regex StableMetric = new("^[a-z0-9][a-z0-9-]{0,63}$", RegexOptions.CultureInvariant);
     private static readonly Regex StableTargetId = new("^[a-z0-9][a-z0-9-]{0,63}$", RegexOptions.CultureInvariant);

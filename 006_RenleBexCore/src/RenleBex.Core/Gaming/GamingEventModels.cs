@@ -64,6 +64,6 @@ public sealed record GamingNodeSelectionDecision(
     GamingSelectionReason Reason,
     GamingNodeMeasurement Measurement,
     DateTimeOffset SelectedAt,
-    string SessionId,
+    string? SessionId,
     int? ProbePlanRevision,
     string? ProbePlanSha256);

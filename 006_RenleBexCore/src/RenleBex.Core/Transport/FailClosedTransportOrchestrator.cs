@@ -140,7 +140,7 @@ public sealed partial class FailClosedTransportOrchestrator
         {
             throw new ArgumentException("Transport engine IDs must be unique and bounded.", nameof(engines));
         }
-        if (collected[0].Kind != TransportKind.Awg
+        if (collected[0].Kind != TransportKind.AmneziaWg
             || collected.Length == 2 && collected[1].Kind != TransportKind.VlessReality)
         {
             throw new ArgumentException("Transport order must be AWG first and optional VLESS REALITY second.", nameof(engines));
@@ -231,7 +231,11 @@ public sealed partial class FailClosedTransportOrchestrator
                     var completed = attempts.Append(new TransportAttempt(
                         engine.TransportId,
                         measurements.ToImmutableArray())).ToArray();
-                    attempts = [.. cleanupFailed ? Blocked(TransportDecisionState.BlockedUnknown, completed).Attempts : completed.ToImmutableArray()];
+                    attempts = [.. completed];
+                    if (cleanupFailed)
+                    {
+                        return Blocked(TransportDecisionState.BlockedUnknown, attempts);
+                    }
                 if (state is TransportDecisionState.BlockedNetwork or TransportDecisionState.BlockedSecurity or TransportDecisionState.BlockedUnknown or TransportDecisionState.Rejected)
                 {
                     return Blocked(state, attempts);
@@ -288,7 +292,7 @@ public sealed partial class FailClosedTransportOrchestrator
                         ownedEngine = null;
                         attempts.Add(new TransportAttempt(
                             engine.TransportId,
-                            measurements.Append(new TransportStageMeasurement(TransportStage.DataPathValidation, TransportFailure.DataPathStalled, measurementTimeout)).ToImmutableArray()));
+                            measurements.Append(new TransportStageMeasurement(TransportStage.DataPathVerified, TransportFailure.DataPathStalled, measurementTimeout)).ToImmutableArray()));
                         return Blocked(TransportDecisionState.BlockedNetwork, attempts);
                     }
                     else
@@ -307,8 +311,8 @@ public sealed partial class FailClosedTransportOrchestrator
                 CleanupRequired = false;
                 ownedEngine = null;
                 measurements.Add(connectResult.Failure is { } connectFailure
-                    ? new TransportStageMeasurement(TransportStage.DataPathValidation, connectFailure, connectResult.Duration)
-                    : new TransportStageMeasurement(TransportStage.DataPathValidation, TransportFailure.DataPathStalled, connectResult.Duration));
+                    ? new TransportStageMeasurement(TransportStage.DataPathVerified, connectFailure, connectResult.Duration)
+                    : new TransportStageMeasurement(TransportStage.DataPathVerified, TransportFailure.DataPathStalled, connectResult.Duration));
                 attempts.Add(new TransportAttempt(engine.TransportId, measurements.ToImmutableArray()));
             }
             return Blocked(TransportDecisionState.BlockedNetwork, attempts);

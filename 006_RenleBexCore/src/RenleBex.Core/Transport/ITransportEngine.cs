@@ -13,5 +13,10 @@ public interface ITransportEngine
         TransportStage stage,
         CancellationToken cancellationToken);
 
+    Task ConnectAsync(
+        TransportProfile profile,
+        RedactedSecrets secrets,
+        CancellationToken cancellationToken);
+
     Task StopAsync(CancellationToken cancellationToken);
 }

@@ -6,4 +6,6 @@ public enum TransportDecisionState
     BlockedNoTransport = 1,
     BlockedSecurity = 2,
     BlockedUnknown = 3,
+    BlockedNetwork = 4,
+    Rejected = 5,
 }
