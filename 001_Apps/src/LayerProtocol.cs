@@ -48,7 +48,7 @@ public static class ProtocolCodec {
             throw;
         } catch (System.Text.Json.JsonException exception) {
             throw new ProtocolException("Request is not strict valid UTF-8 JSON.", exception);
-        } catch (System.Text.DecoderFallbackException exception) {
+        } catch (Exception exception) when (exception is System.Text.DecoderFallbackException or InvalidOperationException) {
             throw new ProtocolException("Request is not strict valid UTF-8 JSON.", exception);
         }
     }
@@ -95,7 +95,7 @@ public static class ProtocolCodec {
             throw;
         } catch (System.Text.Json.JsonException exception) {
             throw new ProtocolException("Response is not strict valid UTF-8 JSON.", exception);
-        } catch (System.Text.DecoderFallbackException exception) {
+        } catch (Exception exception) when (exception is System.Text.DecoderFallbackException or InvalidOperationException) {
             throw new ProtocolException("Response is not strict valid UTF-8 JSON.", exception);
         }
     }
