@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
             await ((App)Application.Current).DisconnectForShutdownAsync();
         };
         var app = (App)Application.Current;
-        ContentFrame.Navigate(app.VpnRepository.Current.AccessRequirement == AccessRequirement.Login
+        ContentFrame.Navigate(app.VpnRepository.Current.AccessRequirement == AccessRequirement.AuthenticationRequired
             ? typeof(LoginPage)
             : typeof(HomePage));
     }

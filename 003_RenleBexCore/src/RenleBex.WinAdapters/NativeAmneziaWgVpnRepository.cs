@@ -54,7 +54,14 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
 
     // Windows builds its own repository in production. The transport library
     // deliberately contains zero UI and native Windows service code.
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     public NativeAmneziaWgVpnRepository(string? baseUrl = null)
+        : this(baseUrl, ServiceTunnelClient.CreateDefault())
+    {
+    }
+
+    // The production graph over a given privileged tunnel.
+    internal NativeAmneziaWgVpnRepository(string? baseUrl, INativeVpnTunnel tunnel)
     {
         var secureCredentials = new SecureCredentialStore();
         credentials = new NativeVpnCredentials(secureCredentials);
@@ -84,7 +91,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
             // independently ACL-secured and the probe path fails closed.
             gamingCoordinator = null;
         }
-        tunnel = ServiceTunnelClient.CreateDefault();
+        this.tunnel = tunnel;
         delay = Task.Delay;
         monotonicClock = StopwatchMonotonicClock.Instance;
         current = HomeState.Empty with { AccessRequirement = InitialAccessRequirement() };
@@ -152,7 +159,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
             lock (stateLock)
             {
                 ThrowIfDisposedLocked();
-                if (current.ConnectionState != ConnectionState.Idle &&
+                if (current.ConnectionState != ConnectionState.Disconnected &&
                     current.ConnectionState != ConnectionState.Error)
                 {
                     return;
@@ -173,7 +180,14 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
             return;
         }
 
-        Update(_ => snapshot);
+        // Catalog refreshes (every Home/Settings visit) keep the connection and choices.
+        Update(state => state with
+        {
+            AccessRequirement = snapshot.AccessRequirement,
+            Servers = catalog,
+            IsServerCatalogLoaded = true,
+            ServerCatalogError = null
+        });
     }
 
     public void SelectServer(string? serverId)
@@ -188,7 +202,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
                     throw new InvalidOperationException("The VPN server catalog has not been loaded.");
                 }
 
-                if (current.ConnectionState is not (ConnectionState.Idle or ConnectionState.Error))
+                if (current.ConnectionState is not (ConnectionState.Disconnected or ConnectionState.Error))
                 {
                     throw new InvalidOperationException("The VPN location cannot change during a connection operation.");
                 }
@@ -244,13 +258,13 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
                 current = current with
                 {
                     ConnectionState = ConnectionState.Error,
-                    AccessRequirement = AccessRequirement.PairingRequired,
+                    AccessRequirement = AccessRequirement.AuthenticationRequired,
                     ErrorMessage = NotAuthenticatedMessage
                 };
                 EnqueueLocked(current);
             }
-            else if (current.ConnectionState is ConnectionState.Provisioning or
-                     ConnectionState.Connected or ConnectionState.Cleaning)
+            else if (current.ConnectionState is ConnectionState.Connecting or
+                     ConnectionState.Connected or ConnectionState.Disconnecting)
             {
                 // Already in progress: ignore the duplicate click.
             }
@@ -261,7 +275,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
                 activeConnection = mine;
                 current = current with
                 {
-                    ConnectionState = ConnectionState.Provisioning,
+                    ConnectionState = ConnectionState.Connecting,
                     AccessRequirement = AccessRequirement.None,
                     ErrorMessage = null
                 };
@@ -469,7 +483,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
                         operationId,
                         snapshot => snapshot with
                         {
-                            ConnectionState = cancelledCleanly ? ConnectionState.Idle : ConnectionState.Error,
+                            ConnectionState = cancelledCleanly ? ConnectionState.Disconnected : ConnectionState.Error,
                             ErrorMessage = cancelledCleanly ? null : CleanupFailedMessage
                         });
                     return;
@@ -538,7 +552,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
                 operationId,
                 snapshot => snapshot with
                 {
-                    ConnectionState = cancelledCleanly ? ConnectionState.Idle : ConnectionState.Error,
+                    ConnectionState = cancelledCleanly ? ConnectionState.Disconnected : ConnectionState.Error,
                     ErrorMessage = cancelledCleanly ? null : CleanupFailedMessage
                 });
         }
@@ -665,7 +679,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
 
             current = current with
             {
-                ConnectionState = ConnectionState.Cleaning,
+                ConnectionState = ConnectionState.Disconnecting,
                 ErrorMessage = null
             };
             EnqueueLocked(current);
@@ -769,7 +783,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
             lock (stateLock)
             {
                 ThrowIfDisposedLocked();
-                if (current.ConnectionState is not (ConnectionState.Idle or ConnectionState.Error))
+                if (current.ConnectionState is not (ConnectionState.Disconnected or ConnectionState.Error))
                 {
                     throw new InvalidOperationException(
                         "Gaming acceleration cannot change during a connection session.");
@@ -802,7 +816,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
     {
         RunRegistered(() =>
         {
-            if (credentials.IsAuthenticated && Current.AccessRequirement == AccessRequirement.PairingRequired)
+            if (credentials.IsAuthenticated && Current.AccessRequirement == AccessRequirement.AuthenticationRequired)
             {
                 Update(snapshot => snapshot with { AccessRequirement = AccessRequirement.None, ErrorMessage = null });
             }
@@ -810,7 +824,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
     }
 
     private AccessRequirement InitialAccessRequirement() =>
-        credentials.IsAuthenticated ? AccessRequirement.None : AccessRequirement.PairingRequired;
+        credentials.IsAuthenticated ? AccessRequirement.None : AccessRequirement.AuthenticationRequired;
 
     private void HandleProvisioningFailure(long operationId, ApiException exception)
     {
@@ -824,7 +838,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
                 snapshot => snapshot with
                 {
                     ConnectionState = ConnectionState.Error,
-                    AccessRequirement = AccessRequirement.PairingRequired,
+                    AccessRequirement = AccessRequirement.AuthenticationRequired,
                     ErrorMessage = SessionExpiredMessage
                 });
             return;

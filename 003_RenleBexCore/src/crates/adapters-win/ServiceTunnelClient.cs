@@ -52,6 +52,7 @@ internal sealed class ServiceTunnelClient : INativeServiceOwnedTunnel, INativeVp
         this.lifecycleGate = new SemaphoreSlim(1, 1);
     }
 
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     public static ServiceTunnelClient CreateDefault()
     {
         var fileTrust = new WindowsFileTrustPrimitives();
@@ -76,7 +77,7 @@ internal sealed class ServiceTunnelClient : INativeServiceOwnedTunnel, INativeVp
             PrivilegedResponse response = await client.ConnectAsync(Guid.NewGuid(), Map(config), ct).ConfigureAwait(false);
             if (!response.Success || response.Status != PrivilegedStatus.Connected || response.ErrorCode != PrivilegedErrorCode.None)
             {
-                throw new TunnelInstallException("Privileged service did not confirm Connected.", detail: response.ErrorCode.ToString());
+                throw new TunnelInstallException("Privileged service did not confirm Connected.", errorCode: response.ErrorCode.ToString());
             }
             lock (sync) connected = true;
         }
@@ -89,7 +90,7 @@ internal sealed class ServiceTunnelClient : INativeServiceOwnedTunnel, INativeVp
     public async Task InstallAndStartProfileAsync(TunnelConfig config, string signedEnvelopeJson, CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(signedEnvelopeJson))
-            throw new TunnelInstallException("A signed transport profile is required.", detail: "ProfileMissing");
+            throw new TunnelInstallException("A signed transport profile is required.", errorCode: "ProfileMissing");
         await lifecycleGate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
@@ -99,7 +100,7 @@ internal sealed class ServiceTunnelClient : INativeServiceOwnedTunnel, INativeVp
                 new ConnectTransportProfilePayload(config.PrivateKeyBase64, signedEnvelopeJson),
                 ct).ConfigureAwait(false);
             if (!response.Success || response.Status != PrivilegedStatus.Connected || response.ErrorCode != PrivilegedErrorCode.None)
-                throw new TunnelInstallException("Privileged service did not confirm a service-owned transport.", detail: response.ErrorCode.ToString());
+                throw new TunnelInstallException("Privileged service did not confirm a service-owned transport.", errorCode: response.ErrorCode.ToString());
             lock (sync) connected = true;
         }
         finally { lifecycleGate.Release(); }
@@ -116,8 +117,8 @@ internal sealed class ServiceTunnelClient : INativeServiceOwnedTunnel, INativeVp
         lock (sync) { if (!connected || cleanupRequired) return null; }
         PrivilegedResponse response = await client.StatusAsync(Guid.NewGuid(), ct).ConfigureAwait(false);
         if (!response.Success || response.Status != PrivilegedStatus.Running || response.ErrorCode != PrivilegedErrorCode.None)
-            throw new TunnelInstallException("Privileged service did not confirm Running.", detail: $"Status-{response.Status}-{response.ErrorCode}");
-        return new TunnelPeerStatus(0, 0, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            throw new TunnelInstallException("Privileged service did not confirm Running.", errorCode: $"Status-{response.Status}-{response.ErrorCode}");
+        return new TunnelPeerStatus(DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 0, 0);
     }
 
     public async Task UninstallAsync(CancellationToken ct = default)
@@ -139,7 +140,7 @@ internal sealed class ServiceTunnelClient : INativeServiceOwnedTunnel, INativeVp
                 catch { }
                 if (reconciled is null ||
                     !reconciled.Success ||
-                    reconciled.Status != PrivilegedStatus.Idle ||
+                    reconciled.Status != PrivilegedStatus.Clean ||
                     reconciled.ErrorCode != PrivilegedErrorCode.None)
                 {
                     throw new TunnelInstallException("Privileged service could not prove cleanup.");

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RenleBex.WinAdapters.Setup;
 
 namespace RenleBex.TunnelService.Coordination;
 

@@ -1,4 +1,3 @@
-using RenleBex.Core.Models;
 using RenleBex.Core.Transport;
 using RenleBex.TunnelService.Coordination;
 
@@ -98,7 +97,7 @@ public sealed class HashPinnedXrayProcessController : IRealityXrayController
                     startTime,
                     token).ConfigureAwait(false);
             }
-            catch (InvalidOperationException)
+            catch (Exception exception) when (exception is InvalidOperationException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
             {
                 return false;
             }
@@ -124,7 +123,7 @@ public sealed class HashPinnedXrayProcessController : IRealityXrayController
                         startTime,
                         token).ConfigureAwait(false);
                 }
-                catch (InvalidOperationException)
+                catch (Exception exception) when (exception is InvalidOperationException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
                 {
                 }
             }

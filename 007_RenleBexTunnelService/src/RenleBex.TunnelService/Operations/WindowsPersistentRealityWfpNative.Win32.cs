@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Collections.Immutable;
 using System.Net;
 using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
 using Vanara.InteropServices;
@@ -10,6 +11,7 @@ using static Vanara.PInvoke.FwpUClnt;
 
 namespace RenleBex.TunnelService.Operations;
 
+[SupportedOSPlatform("windows")]
 public sealed class WindowsPersistentRealityWfpNative : IWindowsRealityWfpNative
 {
     private static readonly Guid ProviderKey = new("44c2025b-2ce5-4ac9-a588-302e32de1217");

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
 
 
 namespace RenleBex.TunnelService.Operations;
@@ -9,6 +10,7 @@ namespace RenleBex.TunnelService.Operations;
 public sealed record RealityEndpointRouteReceipt(string EndpointIpv4, ulong InterfaceLuid, uint InterfaceIndex, string NextHop, uint Metric);
 
 /// <summary>Windows helper-owned pinned-IP host route; all WFP/DNS mutation remains outside this class.</summary>
+[SupportedOSPlatform("windows")]
 public sealed class WindowsRealityEndpointRouteAuthority : IRealityEndpointRouteAuthority
 {
     public const uint OwnedMetric = 42667;

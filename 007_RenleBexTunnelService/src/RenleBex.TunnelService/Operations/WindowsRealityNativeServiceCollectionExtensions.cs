@@ -53,6 +53,7 @@ public static class WindowsRealityNativeServiceCollectionExtensions
         services.AddSingleton<IServiceOwnedTransportProfileVerifier, RealityTransportProfileVerifierAdapter>();
         services.AddSingleton<RealityNativeLifecycle>();
         services.AddSingleton<IServiceOwnedRealityLifecycle>(sp => sp.GetRequiredService<RealityNativeLifecycle>());
+        services.AddSingleton<RenleBex.TunnelService.Transport.IRealityCoordinatorCommands, RealityNativeCommandHandler>();
         return services;
     }
 }

@@ -64,7 +64,7 @@ public sealed partial class HomePage : Page
         updatingGamingState = true;
         GamingAccelerationToggle.IsOn = ViewModel.GamingAccelerationEnabled;
         GamingAccelerationToggle.IsEnabled =
-            ViewModel.State.ConnectionState is ConnectionState.NoActiveTunnel or ConnectionState.Offline;
+            ViewModel.State.ConnectionState is ConnectionState.Disconnected or ConnectionState.Error;
         updatingGamingState = false;
     }
 
@@ -172,7 +172,7 @@ public sealed partial class HomePage : Page
         var presentation = ViewModel.AccessRequirementPresentation;
         if (presentation is null) return;
 
-        if (ViewModel.State.AccessRequirement == AccessRequirement.Login)
+        if (ViewModel.State.AccessRequirement == AccessRequirement.AuthenticationRequired)
         {
             Frame.Navigate(typeof(LoginPage));
             return;

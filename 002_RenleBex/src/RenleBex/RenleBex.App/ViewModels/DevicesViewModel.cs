@@ -22,7 +22,7 @@ public sealed class DevicesViewModel : INotifyPropertyChanged, IDisposable
     {
         this.vpnRepository = vpnRepository;
         credentials = new SecureCredentialStore();
-        api = baseUrl is null ? new RenleBexApiClient(credentials, "https://vpn-service.example") : new RenleBexApiClient(credentials, baseUrl);
+        api = baseUrl is null ? new RenleBexApiClient(credentials) : new RenleBexApiClient(credentials, baseUrl);
         getDevicesAsync = () => api.GetDevicesAsync();
         revokeDeviceAsync = id => api.RevokeDeviceAsync(id);
         currentDeviceId = () => credentials.DeviceId;

@@ -43,11 +43,11 @@ public sealed class HomeViewModel : INotifyPropertyChanged, IDisposable
 
     public bool IsBusy => ConnectionStatePresentation.Present(State.ConnectionState).IsBusy;
 
-    public bool HasConnectionError => State.ConnectionState == ConnectionState.Failed;
+    public bool HasConnectionError => State.ConnectionState == ConnectionState.Error;
 
     public string ConnectionErrorMessage => State.ErrorMessage ?? "The connection failed. Try again.";
 
-    public AccessRequirementPresentation AccessRequirementPresentation =>
+    public AccessRequirementPresentation? AccessRequirementPresentation =>
         State.AccessRequirement.Present();
 
     public IReadOnlyList<VpnServer> Servers => State.Servers ?? Array.Empty<VpnServer>();
@@ -57,7 +57,7 @@ public sealed class HomeViewModel : INotifyPropertyChanged, IDisposable
     public bool CanSelectServer =>
         State.IsServerCatalogLoaded
         && !State.GamingAccelerationEnabled
-        && State.ConnectionState is ConnectionState.Disconnected or ConnectionState.Failed;
+        && State.ConnectionState is ConnectionState.Disconnected or ConnectionState.Error;
 
     public string? ServerCatalogError => State.ServerCatalogError;
 
@@ -105,7 +105,7 @@ public sealed class HomeViewModel : INotifyPropertyChanged, IDisposable
         catch { }
     }
 
-    public void SelectServer(string serverId) => repository.SelectServer(serverId);
+    public void SelectServer(string? serverId) => repository.SelectServer(serverId);
 
     private static string FormatBytes(long value) =>
         value switch

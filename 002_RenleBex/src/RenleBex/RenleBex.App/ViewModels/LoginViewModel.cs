@@ -22,7 +22,7 @@ public sealed class LoginViewModel : INotifyPropertyChanged, IDisposable
     public LoginViewModel()
     {
         credentials = new SecureCredentialStore();
-        api = new RenleBexApiClient(credentials, "https://vpn-service.example");
+        api = new RenleBexApiClient(credentials);
         loginAsync = (user, secret) => api.LoginAsync(user, secret);
         setAuthenticatedEmail = value => credentials.Email = value;
         isAuthenticated = () => credentials.IsAuthenticated;
@@ -67,6 +67,11 @@ public sealed class LoginViewModel : INotifyPropertyChanged, IDisposable
     {
         if (!CanSubmit)
         {
+            if (!isSubmitting)
+            {
+                errorMessage = "Enter your email and password.";
+                RaiseAll();
+            }
             return;
         }
 

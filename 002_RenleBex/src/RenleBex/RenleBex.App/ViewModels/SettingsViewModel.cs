@@ -26,7 +26,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged, IDisposable
         this.vpnRepository = vpnRepository;
         credentials = new SecureCredentialStore();
         api = baseUrl is null
-            ? new RenleBexApiClient(credentials, "https://vpn-service.example")
+            ? new RenleBexApiClient(credentials)
             : new RenleBexApiClient(credentials, baseUrl);
         logoutAsync = () => api.LogoutAsync();
         clearSession = credentials.ClearSession;
@@ -49,7 +49,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged, IDisposable
     }
 
     public string AccountEmail => accountEmail() ?? "Signed in";
-    public string AppVersion => Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "dev";
+    public string AppVersion => (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version?.ToString(3) ?? "dev";
     public bool IsBusy => isBusy;
     public bool CanSignOut => !isBusy;
     public string SignOutLabel => isBusy ? "Signing out…" : "Sign out";
@@ -61,7 +61,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged, IDisposable
 
     public bool CanSelectServer => vpnRepository?.Current is { } current
         && current.IsServerCatalogLoaded
-        && current.ConnectionState is ConnectionState.Disconnected or ConnectionState.Failed;
+        && current.ConnectionState is ConnectionState.Disconnected or ConnectionState.Error;
 
     public string? ServerCatalogError => vpnRepository?.Current.ServerCatalogError;
 
@@ -72,7 +72,7 @@ public sealed class SettingsViewModel : INotifyPropertyChanged, IDisposable
         catch { }
     }
 
-    public void SelectServer(string serverId) => vpnRepository?.SelectServer(serverId);
+    public void SelectServer(string? serverId) => vpnRepository?.SelectServer(serverId);
 
     public async Task SignOutAsync(bool confirmed)
     {

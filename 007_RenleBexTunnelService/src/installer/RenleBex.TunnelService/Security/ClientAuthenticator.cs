@@ -669,6 +669,84 @@ public static class WindowsAuthenticodeTrustVerifier
         [MarshalAs(UnmanagedType.Bool)] bool counterSigner, uint counterSignerIndex);
 
     /// <summary>
+    /// WinVerifyTrust (Authenticode, whole-chain revocation from cache) on the open file, then the first
+    /// signer's leaf against <paramref name="signerPolicy"/>; an RFC 3161 counter-signature is required.
+    /// The verification state is always closed.
+    /// </summary>
+    public static bool Verify(Microsoft.Win32.SafeHandles.SafeFileHandle file, string path, string signerPolicy)
+    {
+        ArgumentNullException.ThrowIfNull(file);
+        if (string.IsNullOrWhiteSpace(signerPolicy))
+        {
+            return false;
+        }
+
+        var added = false;
+        var pathPointer = Marshal.StringToHGlobalUni(path);
+        var fileInfoPointer = IntPtr.Zero;
+        var data = default(WinTrustData);
+        try
+        {
+            file.DangerousAddRef(ref added);
+            var fileInfo = new WinTrustFileInfo
+            {
+                Size = (uint)Marshal.SizeOf<WinTrustFileInfo>(),
+                Path = pathPointer,
+                File = file.DangerousGetHandle(),
+            };
+            fileInfoPointer = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+            Marshal.StructureToPtr(fileInfo, fileInfoPointer, false);
+            data = WinTrustData.Create(fileInfoPointer);
+            if (WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data) != 0)
+            {
+                return false;
+            }
+
+            var provider = WTHelperProvDataFromStateData(data.StateData);
+            var signerPointer = provider == IntPtr.Zero ? IntPtr.Zero : WTHelperGetProvSignerFromChain(provider, 0, false, 0);
+            if (signerPointer == IntPtr.Zero ||
+                WTHelperGetProvSignerFromChain(provider, 0, true, 0) == IntPtr.Zero)
+            {
+                return false;
+            }
+
+            var signer = Marshal.PtrToStructure<CryptProviderSigner>(signerPointer);
+            if (signer.CertChainCount < 1 || signer.CertChain == IntPtr.Zero)
+            {
+                return false;
+            }
+
+            var leaf = Marshal.PtrToStructure<CryptProviderCert>(signer.CertChain);
+            if (leaf.Cert == IntPtr.Zero)
+            {
+                return false;
+            }
+
+            using var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(leaf.Cert);
+            return PinMatches(certificate, signerPolicy);
+        }
+        finally
+        {
+            if (data.StateData != IntPtr.Zero)
+            {
+                data.StateAction = 2; // WTD_STATEACTION_CLOSE
+                _ = WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data);
+            }
+
+            if (fileInfoPointer != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(fileInfoPointer);
+            }
+
+            Marshal.FreeHGlobal(pathPointer);
+            if (added)
+            {
+                file.DangerousRelease();
+            }
+        }
+    }
+
+    /// <summary>
     /// Compares the certificate with the policy: <c>thumbprint:&lt;SHA1 hex&gt;</c> (also used when
     /// no kind is given) or <c>spki-sha256:&lt;SHA-256 hex&gt;</c>, ignoring case and spaces.
     /// </summary>

@@ -1,3 +1,6 @@
+using System.ComponentModel;
+using System.Text.Json;
+using RenleBex.TunnelService.Bootstrap;
 using RenleBex.TunnelService.Security;
 
 namespace RenleBex.TunnelService.Hosting;
@@ -18,6 +21,34 @@ public sealed class InstallerManifestStartupGate : IServiceStartupGate, IInstall
     public string CanonicalExecutablePath => Current.CanonicalExecutablePath;
     public string ExpectedSha256 => Current.ExpectedSha256;
     public string SignerPolicy => Current.SignerPolicy;
+    /// <summary>Loads and verifies the installer manifest once; the service refuses to run without it.</summary>
+    public ValueTask<StartupGateResult> CheckAsync(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (!OperatingSystem.IsWindows())
+        {
+            return ValueTask.FromResult(StartupGateResult.Blocked(StartupBlockReason.InstallerPolicyUnavailable));
+        }
+
+        lock (sync)
+        {
+            try
+            {
+                policy ??= new InstalledPayloadPolicy(manifestPath, manifestSignerThumbprint);
+                return ValueTask.FromResult(StartupGateResult.Clean());
+            }
+            catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException)
+            {
+                return ValueTask.FromResult(StartupGateResult.Blocked(StartupBlockReason.InstallerPolicyUnavailable));
+            }
+            catch (Exception exception) when (exception is InvalidDataException or JsonException or IOException
+                or UnauthorizedAccessException or Win32Exception)
+            {
+                return ValueTask.FromResult(StartupGateResult.Blocked(StartupBlockReason.InstallerPolicyInvalid));
+            }
+        }
+    }
+
     private InstalledPayloadPolicy Current => policy ?? throw new InvalidOperationException("Installer policy was accessed before the startup gate completed.");
 
     public void Dispose()

@@ -16,7 +16,7 @@ using Vanara.PInvoke;
 
 namespace RenleBex.TunnelService.Operations;
 
-internal interface IWindowsAdapterNative
+public interface IWindowsAdapterNative
 {
     IReadOnlyList<WindowsAdapterDevice> EnumerateNetworkAdapters();
     void RemoveDevice(string exactInstanceId);

@@ -3,9 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using RenleBex.Core.Connection;
 using RenleBex.Core.Diagnostics;
-using RenleBex.Core.Enrollment;
 
 namespace RenleBex.WinAdapters;
 
@@ -13,7 +11,7 @@ public sealed record DeviceSummary(
   long Id,
   [property: JsonPropertyName("name")] string Name,
   [property: JsonPropertyName("platform")] string Platform,
-  [property: JsonPropertyName("assigned_vpn_ip")] string AssignedVpnIp,
+  [property: JsonPropertyName("assigned_vpn_ip")] string? AssignedVpnIp,
   [property: JsonPropertyName("provisioning_state")] string ProvisioningState,
   [property: JsonPropertyName("revoked_at")] string? RevokedAt,
   [property: JsonPropertyName("created_at")] string? CreatedAt,
@@ -43,3 +41,23 @@ public sealed record GamingCandidateSnapshot(
 public sealed record DownloadedProbePlan(
   SignedProbePlanEnvelope Envelope,
   string EnvelopeSha256);
+
+public sealed record ProvisionedPeer(
+  string AssignedVpnIp,
+  string ServerPublicKey,
+  string EndpointHost,
+  int EndpointPort,
+  string AllowedIps,
+  string Dns,
+  int Jc,
+  int Jmin,
+  int Jmax,
+  int S1,
+  int S2,
+  int S3,
+  int S4,
+  string H1,
+  string H2,
+  string H3,
+  string H4,
+  string? SignedTransportProfileJson);

@@ -19,11 +19,18 @@ public sealed class RenleBexApiClient : IGamingControlPlaneClient, IDisposable
     private readonly string baseUrl;
     private readonly HttpClient http;
 
-    public RenleBexApiClient(SecureCredentialStore credentials, string baseUrl = DefaultBaseUrl)
+    // One backend for all callers: RENLEBEX_API_BASE_URL overrides the default.
+    public RenleBexApiClient(SecureCredentialStore credentials, string? baseUrl = null)
     {
         this.credentials = credentials;
-        this.baseUrl = baseUrl;
+        this.baseUrl = ResolveBaseUrl(baseUrl);
         http = new HttpClient(new HttpClientHandler { UseCookies = false }) { Timeout = TimeSpan.FromSeconds(15) };
+    }
+
+    internal static string ResolveBaseUrl(string? baseUrl)
+    {
+        string? configured = Environment.GetEnvironmentVariable("RENLEBEX_API_BASE_URL");
+        return (baseUrl ?? (string.IsNullOrWhiteSpace(configured) ? DefaultBaseUrl : configured)).TrimEnd('/');
     }
 
     // POST /api/auth/login {email,password}; persists the session cookie + CSRF token.

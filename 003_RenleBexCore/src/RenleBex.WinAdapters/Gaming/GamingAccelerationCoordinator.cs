@@ -1,0 +1,77 @@
+using RenleBex.Core.Diagnostics;
+using RenleBex.Core.Gaming;
+
+namespace RenleBex.WinAdapters;
+
+// The backend's gaming control plane (RenleBexApiClient).
+public interface IGamingControlPlaneClient
+{
+    Task<GamingCandidateSnapshot> GetGamingCandidatesAsync(long deviceId, CancellationToken ct = default);
+    Task<DownloadedProbePlan> IssueProbePlanAsync(long deviceId, string candidateSnapshotSha256, CancellationToken ct = default);
+    Task AcceptProbePlanAsync(long deviceId, int revision, string envelopeSha256, CancellationToken ct = default);
+    Task LockGamingSessionAsync(long deviceId, GamingNodeSelectionDecision decision, CancellationToken ct = default);
+    Task TerminateGamingSessionAsync(long deviceId, string sessionId, CancellationToken ct = default);
+}
+
+internal interface IGamingAccelerationCoordinator
+{
+    Task<GamingNodeSelectionDecision> SelectAndLockAsync(long deviceId, string sessionId, CancellationToken ct);
+    Task TerminateAsync(long deviceId, string sessionId, CancellationToken ct);
+}
+
+// Measured gaming node selection: candidates, a signed probe plan verified
+// against the installed trust, passive reflector measurement, scoring, plan
+// accept and the session lock.
+internal sealed class GamingAccelerationCoordinator : IGamingAccelerationCoordinator
+{
+    private readonly IGamingControlPlaneClient reflector;
+    private readonly InstalledProbePlanTrust knownNodeResolver;
+    private readonly PassiveDiagnosticsOrchestrator orchestrator;
+    private readonly Func<DateTimeOffset> utcNow;
+    private readonly GamingNodeScorer scorer = new();
+    private readonly GamingSessionNodeLock nodeLock = new();
+
+    public GamingAccelerationCoordinator(
+        IGamingControlPlaneClient reflector,
+        InstalledProbePlanTrust knownNodeResolver,
+        IProbePlanRevisionGate planRevisionGate,
+        IReadOnlyDiagnosticsSource diagnosticsSource,
+        Func<DateTimeOffset>? utcNow = null)
+    {
+        this.reflector = reflector;
+        this.knownNodeResolver = knownNodeResolver;
+        this.utcNow = utcNow ?? (() => DateTimeOffset.UtcNow);
+        orchestrator = new PassiveDiagnosticsOrchestrator(
+            knownNodeResolver.Verifier, planRevisionGate, [diagnosticsSource], this.utcNow);
+    }
+
+    public async Task<GamingNodeSelectionDecision> SelectAndLockAsync(long deviceId, string sessionId, CancellationToken ct)
+    {
+        GamingCandidateSnapshot candidates = await reflector.GetGamingCandidatesAsync(deviceId, ct).ConfigureAwait(false);
+        DownloadedProbePlan downloaded = await reflector.IssueProbePlanAsync(deviceId, candidates.SnapshotSha256, ct).ConfigureAwait(false);
+        ProbePlan plan = downloaded.Envelope.Plan;
+        // Fail closed before any probe leaves this machine: every target must
+        // be an installed known node.
+        foreach (ProbeTarget target in plan.Targets) knownNodeResolver.Resolve(target);
+
+        DiagnosticsSnapshot snapshot = await orchestrator.CaptureAsync(
+            downloaded.Envelope, sessionId, DiagnosticPhase.PreConnect, ct).ConfigureAwait(false);
+        await reflector.AcceptProbePlanAsync(deviceId, plan.Revision, downloaded.EnvelopeSha256, ct).ConfigureAwait(false);
+
+        DateTimeOffset now = utcNow();
+        var ranks = candidates.Candidates.ToDictionary(
+            candidate => candidate.ServerId, candidate => candidate.AutomaticRank, StringComparer.Ordinal);
+        var measurements = GamingMeasurementAssembler.Assemble(plan, snapshot, ranks, now);
+        GamingNodeSelectionDecision decision = scorer.Select(
+            measurements, now, sessionId, plan.Revision, downloaded.EnvelopeSha256);
+        await reflector.LockGamingSessionAsync(deviceId, decision, ct).ConfigureAwait(false);
+        nodeLock.Commit(decision);
+        return decision;
+    }
+
+    public async Task TerminateAsync(long deviceId, string sessionId, CancellationToken ct)
+    {
+        await reflector.TerminateGamingSessionAsync(deviceId, sessionId, ct).ConfigureAwait(false);
+        if (nodeLock.Current?.SessionId == sessionId) nodeLock.Clear(sessionId);
+    }
+}
