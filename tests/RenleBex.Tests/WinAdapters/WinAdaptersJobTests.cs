@@ -155,9 +155,9 @@ public sealed class WinAdaptersJobTests
         BackendGamingSession session = Assert.Single(env.Backend.GamingSessions);
         Assert.Equal("frankfurt", session.ServerId);
         Assert.Equal(session.ProbePlanRevision, new SecureCredentialStore().ProbePlanRevisionFloor);
-        // The measured connect stands or falls with the signed transport profile provisioning returns.
-        Assert.Equal(service.ProfileConnected is null ? ConnectionState.Error : ConnectionState.Connected, repository.Current.ConnectionState);
-        Assert.Equal(service.ProfileConnected is null, session.Terminated);
+        // Provisioning signs no transport profile for the winner, so the measured connect fails closed and ends the session.
+        Assert.Equal(ConnectionState.Error, repository.Current.ConnectionState);
+        Assert.True(session.Terminated);
 
         await repository.DisconnectAsync();
         Assert.True(Assert.Single(env.Backend.GamingSessions).Terminated);

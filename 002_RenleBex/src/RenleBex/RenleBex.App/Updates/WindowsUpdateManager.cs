@@ -4,11 +4,9 @@ using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using RenleBex.Core;
+using RenleBex.Privileged.Client;
 using RenleBex.WinAdapters;
 
 namespace RenleBex.App.Updates;
@@ -77,7 +75,7 @@ public sealed class WindowsUpdateManager : INotifyPropertyChanged
         try
         {
             await DownloadVerifiedAsync(manifest, path);
-            VerifySigner(path, manifest.SignerThumbprint);
+            await VerifySignerAsync(path, manifest);
             await repository.DisconnectAsync();
             if (repository.Current.ConnectionState != ConnectionState.Disconnected)
                 throw new UpdatePolicyException("the VPN could not be disconnected.");
@@ -148,19 +146,13 @@ public sealed class WindowsUpdateManager : INotifyPropertyChanged
             throw new UpdatePolicyException("the installer SHA-256 does not match the manifest.");
     }
 
-    private static void VerifySigner(string path, string expectedThumbprint)
+    private static async Task VerifySignerAsync(string path, WindowsUpdateManifest manifest)
     {
         if (!OperatingSystem.IsWindows())
             throw new UpdatePolicyException("the installer signature can be verified only on Windows.");
-        if (AuthenticodeNative.Verify(path) != 0)
-            throw new UpdatePolicyException("the installer signature is not valid.");
-#pragma warning disable SYSLIB0057 // The signer certificate of a signed file, not a certificate file.
-        using var signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
-#pragma warning restore SYSLIB0057
-        string actual = expectedThumbprint.Length == 64
-            ? signer.GetCertHashString(HashAlgorithmName.SHA256)
-            : signer.Thumbprint;
-        if (!string.Equals(actual, expectedThumbprint.Replace(" ", string.Empty), StringComparison.OrdinalIgnoreCase))
+        await using var stream = File.OpenRead(path);
+        var trust = await new WindowsFileTrustPrimitives().VerifyAsync(path, stream, manifest.Sha256, manifest.SignerThumbprint, CancellationToken.None);
+        if (!trust.SignerValid)
             throw new UpdatePolicyException("the installer is not signed by RenleBex.");
     }
 
@@ -177,71 +169,5 @@ public sealed class WindowsUpdateManager : INotifyPropertyChanged
         busy = value;
         status = message;
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
-    }
-
-    [SupportedOSPlatform("windows")]
-    private static class AuthenticodeNative
-    {
-        private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct WintrustFileInfo
-        {
-            public uint cbStruct;
-            public IntPtr pcwszFilePath;
-            public IntPtr hFile;
-            public IntPtr pgKnownSubject;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct WintrustData
-        {
-            public uint cbStruct;
-            public IntPtr pPolicyCallbackData;
-            public IntPtr pSIPClientData;
-            public uint dwUIChoice;
-            public uint fdwRevocationChecks;
-            public uint dwUnionChoice;
-            public IntPtr pFile;
-            public uint dwStateAction;
-            public IntPtr hWVTStateData;
-            public IntPtr pwszURLReference;
-            public uint dwProvFlags;
-            public uint dwUIContext;
-            public IntPtr pSignatureSettings;
-        }
-
-        [DllImport("wintrust.dll", ExactSpelling = true)]
-        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WintrustData data);
-
-        // 0 when the file has a valid Authenticode signature that chains to a trusted root.
-        public static int Verify(string path)
-        {
-            IntPtr filePath = Marshal.StringToHGlobalUni(path);
-            IntPtr fileInfo = Marshal.AllocHGlobal(Marshal.SizeOf<WintrustFileInfo>());
-            try
-            {
-                Marshal.StructureToPtr(new WintrustFileInfo
-                {
-                    cbStruct = (uint)Marshal.SizeOf<WintrustFileInfo>(),
-                    pcwszFilePath = filePath,
-                }, fileInfo, false);
-                var data = new WintrustData
-                {
-                    cbStruct = (uint)Marshal.SizeOf<WintrustData>(),
-                    dwUIChoice = 2, // WTD_UI_NONE
-                    fdwRevocationChecks = 1, // WTD_REVOKE_WHOLECHAIN
-                    dwUnionChoice = 1, // WTD_CHOICE_FILE
-                    pFile = fileInfo,
-                };
-                var action = GenericVerifyV2;
-                return WinVerifyTrust(IntPtr.Zero, ref action, ref data);
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(fileInfo);
-                Marshal.FreeHGlobal(filePath);
-            }
-        }
     }
 }
