@@ -1,11 +1,13 @@
-// Stand-in for the RenleBex backend API (issue 6): the HTTP endpoints that
+// Stand-in for the RenleBex backend API: the HTTP endpoints that
 // RenleBexApiClient calls, doing their work on in-memory accounts, sessions, devices,
 // provisioning, diagnostics and gaming sessions. Errors are {"detail": "..."}.
+using System.Buffers.Text;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using RenleBex.Core.Transport;
 
 namespace RenleBex.Backend;
 
@@ -17,6 +19,11 @@ internal sealed class BackendApi : IDisposable
     private const int SampleCount = 5;
     private static readonly TimeSpan PerSampleTimeout = TimeSpan.FromMilliseconds(1000);
     private static readonly TimeSpan ProbePlanLifetime = TimeSpan.FromMinutes(10);
+    private static readonly TimeSpan TransportProfileLifetime = TimeSpan.FromHours(1);
+    // Every server's AWG (and REALITY) endpoint: signed transport profiles allow port 443 only.
+    private const string EndpointIpv4 = "127.0.0.1";
+    private const int EndpointPort = 443;
+    private const string Dns = "10.8.0.1";
     private static readonly DateTimeOffset RevisionEpoch = new(2020, 1, 1, 0, 0, 0, TimeSpan.Zero);
     private static readonly Regex StableId = new("^[a-z0-9][a-z0-9-]{0,63}$", RegexOptions.CultureInvariant);
     private static readonly Regex SessionIdPattern = new("^[A-Za-z0-9._-]{1,64}$", RegexOptions.CultureInvariant);
@@ -29,6 +36,7 @@ internal sealed class BackendApi : IDisposable
 
     private readonly object sync = new();
     private readonly Dictionary<string, BackendAccount> accounts = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, long> ownerUserIds = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, Session> sessions = new(StringComparer.Ordinal);
     private readonly Dictionary<long, Device> devices = new();
     private readonly List<ServerEntry> servers = new();
@@ -48,12 +56,12 @@ internal sealed class BackendApi : IDisposable
             if (string.IsNullOrWhiteSpace(account.Email) || string.IsNullOrEmpty(account.Password))
                 throw new ArgumentException("Accounts need an email and a password.");
             accounts[account.Email.Trim()] = account with { Email = account.Email.Trim() };
+            ownerUserIds.TryAdd(account.Email.Trim(), ownerUserIds.Count + 1);
         }
         update = UpdateRelease.Load(options);
         var reflectors = new List<BackendReflector>();
         try
         {
-            int index = 0;
             foreach (BackendServer server in options.Servers)
             {
                 if (!StableId.IsMatch(server.Id) || server.Id == "automatic" || servers.Any(s => s.Server.Id == server.Id))
@@ -62,7 +70,8 @@ internal sealed class BackendApi : IDisposable
                 reflectorSockets.Add(socket);
                 var reflector = new BackendReflector($"{server.Id}-udp", server.Id, $"{server.Id}-udp{ProbeSuffix}", socket.EndPoint);
                 reflectors.Add(reflector);
-                servers.Add(new ServerEntry(server, reflector, 51820 + index++, RandomKey(), Obfuscation.Create()));
+                servers.Add(new ServerEntry(server, reflector, RandomKey(), Obfuscation.Create(),
+                    Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32)), Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant()));
             }
         }
         catch
@@ -74,6 +83,8 @@ internal sealed class BackendApi : IDisposable
     }
 
     public ProbePlanSigner Signer { get; } = new();
+
+    public TransportProfileSigner ProfileSigner { get; } = new();
 
     public IReadOnlyList<BackendReflector> Reflectors { get; }
 
@@ -235,18 +246,36 @@ internal sealed class BackendApi : IDisposable
             }
             device.LastSeenAt = DateTimeOffset.UtcNow;
             Obfuscation o = entry.Obfuscation;
+            // A measured (gaming) connect to the locked winner gets the signed profile that binds it.
+            bool lockedWinner = serverId is not null &&
+                gamingSessions.Any(s => s.DeviceId == device.Id && !s.Terminated && s.ServerId == entry.Server.Id);
             return Results.Json(new
             {
                 assigned_vpn_ip = device.AssignedVpnIp,
                 server_public_key = entry.PublicKey,
-                endpoint = $"127.0.0.1:{entry.EndpointPort}",
+                endpoint = $"{EndpointIpv4}:{EndpointPort}",
                 allowed_ips = "0.0.0.0/0, ::/0",
-                dns = "10.8.0.1",
+                dns = Dns,
                 obfuscation = new { jc = o.Jc, jmin = o.Jmin, jmax = o.Jmax, s1 = o.S1, s2 = o.S2, s3 = o.S3, s4 = o.S4, h1 = o.H1, h2 = o.H2, h3 = o.H3, h4 = o.H4 },
-                transport_profile = (object?)null,
+                transport_profile = lockedWinner ? SignTransportProfile(device, entry) : (JsonElement?)null,
                 server_id = entry.Server.Id,
             }, Json);
         }
+    }
+
+    // Caller holds sync. Profile fields the client also gets in the provisioning response carry the same values.
+    private JsonElement SignTransportProfile(Device device, ServerEntry entry)
+    {
+        DateTimeOffset issuedAt = NextRevision();
+        Obfuscation o = entry.Obfuscation;
+        return ProfileSigner.Sign(new TransportProfileBody(
+            1, Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32)), lastRevision, issuedAt, issuedAt + TransportProfileLifetime,
+            ownerUserIds[device.AccountEmail], device.Id, device.PublicKey, device.Platform, entry.Server.Id, "awg_then_vless_reality",
+            [EndpointIpv4],
+            new AwgTransportProfile(EndpointIpv4, EndpointPort, device.AssignedVpnIp!, ["0.0.0.0/0", "::/0"], [Dns], 1380, entry.PublicKey,
+                new AwgObfuscationProfile(o.Jc, o.Jmin, o.Jmax, o.S1, o.S2, o.S3, o.S4, o.H1, o.H2, o.H3, o.H4)),
+            new RealityTransportProfile(EndpointIpv4, EndpointPort, device.RealityUserId, entry.RealityPublicKey, entry.RealityShortId,
+                "www.hetzner.com", "chrome", "xtls-rprx-vision", "raw", "none", "reality")));
     }
 
     private async Task<IResult> RecordDiagnosticAsync(long id, HttpContext http)
@@ -288,9 +317,7 @@ internal sealed class BackendApi : IDisposable
             (object[] candidates, string snapshot) = CandidateSnapshot();
             if (candidates.Length < 2) return Error(503, "Measured selection is unavailable");
             if (!FixedEquals(snapshotSha256, snapshot)) return Error(409, "Candidate snapshot is stale");
-            DateTimeOffset now = DateTimeOffset.UtcNow;
-            var issuedAt = new DateTimeOffset(now.UtcTicks - now.UtcTicks % TimeSpan.TicksPerSecond, TimeSpan.Zero);
-            lastRevision = Math.Max(lastRevision + 1, (int)(issuedAt - RevisionEpoch).TotalSeconds);
+            DateTimeOffset issuedAt = NextRevision();
             PlanTarget[] targets = servers.Where(s => s.Server.Available)
                 .OrderBy(s => s.Server.AutomaticRank).ThenBy(s => s.Server.Id, StringComparer.Ordinal)
                 .Select(s => new PlanTarget(s.Reflector.Id, s.Reflector.Host, s.Reflector.EndPoint.Port, 0, 0, s.Server.Id))
@@ -410,6 +437,16 @@ internal sealed class BackendApi : IDisposable
             }).ToArray();
         byte[] canonical = JsonSerializer.SerializeToUtf8Bytes(candidates, Json);
         return (candidates, Convert.ToHexString(SHA256.HashData(canonical)).ToLowerInvariant());
+    }
+
+    // Caller holds sync. Probe plans and transport profiles share one rising revision (seconds since
+    // RevisionEpoch, so it keeps rising across restarts); returns the issue time, whole seconds.
+    private DateTimeOffset NextRevision()
+    {
+        DateTimeOffset now = DateTimeOffset.UtcNow;
+        var issuedAt = new DateTimeOffset(now.UtcTicks - now.UtcTicks % TimeSpan.TicksPerSecond, TimeSpan.Zero);
+        lastRevision = Math.Max(lastRevision + 1, (int)(issuedAt - RevisionEpoch).TotalSeconds);
+        return issuedAt;
     }
 
     private IssuedPlan? LivePlan(long deviceId, int revision, string sha256) => plans.FirstOrDefault(p =>
@@ -537,6 +574,7 @@ internal sealed class BackendApi : IDisposable
         foreach (UdpEchoReflector socket in reflectorSockets) socket.Dispose();
         reflectorSockets.Clear();
         Signer.Dispose();
+        ProfileSigner.Dispose();
     }
 
     private sealed record Session(string Id, string CsrfToken, string Email);
@@ -552,9 +590,10 @@ internal sealed class BackendApi : IDisposable
         public string? AssignedVpnIp { get; set; }
         public DateTimeOffset? RevokedAt { get; set; }
         public DateTimeOffset? LastSeenAt { get; set; }
+        public string RealityUserId { get; } = Guid.NewGuid().ToString("D");
     }
 
-    private sealed record ServerEntry(BackendServer Server, BackendReflector Reflector, int EndpointPort, string PublicKey, Obfuscation Obfuscation);
+    private sealed record ServerEntry(BackendServer Server, BackendReflector Reflector, string PublicKey, Obfuscation Obfuscation, string RealityPublicKey, string RealityShortId);
 
     private sealed class IssuedPlan(long deviceId, SignedPlan plan)
     {
@@ -588,6 +627,8 @@ internal sealed class BackendApi : IDisposable
             if (options.UpdateInstallerPath is not { } path) return null;
             if (string.IsNullOrWhiteSpace(options.UpdateVersion) || !System.Version.TryParse(options.UpdateVersion, out _))
                 throw new ArgumentException("An update installer needs a version such as 1.2.3.");
+            if (string.IsNullOrWhiteSpace(options.UpdateSignerThumbprint))
+                throw new ArgumentException("An update installer needs its signer's certificate thumbprint.");
             string full = System.IO.Path.GetFullPath(path);
             using FileStream stream = File.OpenRead(full);
             string sha256 = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();

@@ -1,6 +1,6 @@
-// Stand-in for the RenleBex backend API (issue 6): starts the in-memory backend on
-// 127.0.0.1, in process for tests or from Program.Main, with its own probe-plan
-// signing key and one UDP echo reflector per catalog server.
+// Stand-in for the RenleBex backend API: starts the in-memory backend on
+// 127.0.0.1, in process for tests or from Program.Main, with its own probe-plan and
+// transport-profile signing keys and one UDP echo reflector per catalog server.
 using System.Net;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -42,6 +42,9 @@ public sealed class BackendStubOptions
     // When set, the probe-plan trust file for this run is written there at start.
     public string? ProbePlanTrustOut { get; set; }
 
+    // When set, the transport-profile trust file for this run is written there at start.
+    public string? TransportProfileTrustOut { get; set; }
+
     // When set (with UpdateVersion), GET /api/updates/windows/latest publishes this installer.
     public string? UpdateInstallerPath { get; set; }
 
@@ -54,7 +57,7 @@ public sealed class BackendStubOptions
     public bool UpdateMandatory { get; set; }
 }
 
-public sealed class BackendStub : IAsyncDisposable, IDisposable
+public sealed class BackendStub : IAsyncDisposable
 {
     private readonly WebApplication app;
     private readonly BackendApi api;
@@ -65,30 +68,18 @@ public sealed class BackendStub : IAsyncDisposable, IDisposable
         this.app = app;
         this.api = api;
         BaseUrl = baseUrl;
-        BaseUri = new Uri(baseUrl);
     }
 
     // http://127.0.0.1:PORT, without a trailing slash.
     public string BaseUrl { get; }
 
-    public Uri BaseUri { get; }
-
-    public int Port => BaseUri.Port;
-
     public byte[] ProbePlanSubjectPublicKeyInfo => api.Signer.SubjectPublicKeyInfo.ToArray();
-
-    public string ProbePlanKeyId => api.Signer.KeyId;
 
     public IReadOnlyList<BackendReflector> Reflectors => api.Reflectors;
 
     public IReadOnlyList<RecordedTransportDiagnostic> TransportDiagnostics => api.SnapshotDiagnostics();
 
     public IReadOnlyList<BackendGamingSession> GamingSessions => api.SnapshotGamingSessions();
-
-    // Writes the probe-plan trust file for this run (a file path, or a directory that
-    // receives probe-plan-trust.json) and returns the file's path.
-    public string WriteProbePlanTrustFile(string path) =>
-        ProbePlanTrustFile.Write(path, api.Signer.SubjectPublicKeyInfo, api.Reflectors);
 
     public static async Task<BackendStub> StartAsync(BackendStubOptions options, CancellationToken cancellationToken = default)
     {
@@ -114,7 +105,11 @@ public sealed class BackendStub : IAsyncDisposable, IDisposable
             api.PublicBaseUrl = baseUrl;
             if (options.ProbePlanTrustOut is { } trustPath)
             {
-                ProbePlanTrustFile.Write(trustPath, api.Signer.SubjectPublicKeyInfo, api.Reflectors);
+                TrustFiles.WriteProbePlanTrust(trustPath, api.Signer.SubjectPublicKeyInfo, api.Reflectors);
+            }
+            if (options.TransportProfileTrustOut is { } profileTrustPath)
+            {
+                TrustFiles.WriteTransportProfileTrust(profileTrustPath, api.ProfileSigner.SubjectPublicKeyInfo, minimumRevision: 1);
             }
             return new BackendStub(app, api, baseUrl);
         }
@@ -142,6 +137,4 @@ public sealed class BackendStub : IAsyncDisposable, IDisposable
     }
 
     public ValueTask DisposeAsync() => new(StopAsync());
-
-    public void Dispose() => StopAsync().GetAwaiter().GetResult();
 }

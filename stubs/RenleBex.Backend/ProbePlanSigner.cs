@@ -1,4 +1,4 @@
-// Stand-in for the RenleBex backend API (issue 6): signs gaming probe plans with an
+// Stand-in for the RenleBex backend API: signs gaming probe plans with an
 // ECDSA P-256 key generated at each start, over the canonical envelope encoding and
 // digest that the client (RenleBex.Core.Diagnostics) verifies.
 using System.Buffers.Binary;

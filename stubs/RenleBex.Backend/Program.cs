@@ -1,12 +1,12 @@
-// Stand-in for the RenleBex backend API (issue 6): command-line start of BackendStub.
+// Stand-in for the RenleBex backend API: command-line start of BackendStub.
 // dotnet run --project stubs/RenleBex.Backend -- --port 5080 --account user@example.com:secret
 namespace RenleBex.Backend;
 
 internal static class Program
 {
     private const string Usage =
-        "usage: RenleBex.Backend --port <n> --account <email:password> [--account ...] [--probe-plan-trust-out <path>]\n" +
-        "       [--update-installer <path> --update-version <v> [--update-signer-thumbprint <hex>] [--update-notes <text>] [--update-mandatory]]";
+        "usage: RenleBex.Backend --port <n> --account <email:password> [--account ...] [--probe-plan-trust-out <path>] [--transport-profile-trust-out <path>]\n" +
+        "       [--update-installer <path> --update-version <v> --update-signer-thumbprint <hex> [--update-notes <text>] [--update-mandatory]]";
 
     public static async Task<int> Main(string[] args)
     {
@@ -24,6 +24,7 @@ internal static class Program
         await using BackendStub backend = await BackendStub.StartAsync(options);
         Console.WriteLine($"RenleBex backend stand-in listening on {backend.BaseUrl}");
         if (options.ProbePlanTrustOut is not null) Console.WriteLine($"Probe-plan trust file written to {options.ProbePlanTrustOut}");
+        if (options.TransportProfileTrustOut is not null) Console.WriteLine($"Transport-profile trust file written to {options.TransportProfileTrustOut}");
         await backend.WaitForShutdownAsync();
         return 0;
     }
@@ -47,6 +48,7 @@ internal static class Program
                     options.Accounts.Add(new BackendAccount(account[..colon], account[(colon + 1)..]));
                     break;
                 case "--probe-plan-trust-out": options.ProbePlanTrustOut = Value(); break;
+                case "--transport-profile-trust-out": options.TransportProfileTrustOut = Value(); break;
                 case "--update-installer": options.UpdateInstallerPath = Value(); break;
                 case "--update-version": options.UpdateVersion = Value(); break;
                 case "--update-signer-thumbprint": options.UpdateSignerThumbprint = Value(); break;

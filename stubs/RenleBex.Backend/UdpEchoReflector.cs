@@ -1,4 +1,4 @@
-// Stand-in for the RenleBex backend API (issue 6): a real UDP echo reflector on
+// Stand-in for the RenleBex backend API: a real UDP echo reflector on
 // 127.0.0.1 standing for one catalog server's owned probe reflector; it sends every
 // datagram back to its sender, after an optional delay.
 using System.Net;

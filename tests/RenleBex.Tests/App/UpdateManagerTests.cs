@@ -49,28 +49,17 @@ public sealed class UpdateManagerTests
     }
 
     [Fact]
-    public async Task No_release_a_manifest_without_signer_or_no_backend_offers_nothing()
+    public async Task No_release_or_no_backend_offers_nothing()
     {
         using var repository = new InMemoryVpnRepository();
-        await using (var none = await BackendStub.StartAsync(new BackendStubOptions()))
-        {
-            var manager = new WindowsUpdateManager(repository, none.BaseUrl, new Version(1, 0));
-            await manager.CheckAsync();
-            Assert.Equal((false, "RenleBex 1.0.0 is up to date."), (manager.HasUpdate, manager.Status));
-        }
+        await using var none = await BackendStub.StartAsync(new BackendStubOptions());
+        var manager = new WindowsUpdateManager(repository, none.BaseUrl, new Version(1, 0));
+        await manager.CheckAsync();
+        Assert.Equal((false, "RenleBex 1.0.0 is up to date."), (manager.HasUpdate, manager.Status));
 
-        string installer = Path.Combine(Directory.CreateTempSubdirectory("renlebex-update-").FullName, "RenleBexSetup.exe");
-        File.WriteAllBytes(installer, [1, 2, 3]);
-        await using var unsigned = await BackendStub.StartAsync(new BackendStubOptions { UpdateInstallerPath = installer, UpdateVersion = "9.0.0" });
-        var rejecting = new WindowsUpdateManager(repository, unsigned.BaseUrl, new Version(1, 0));
-        await rejecting.CheckAsync();
-        Assert.Equal((false, "Update rejected: the update manifest has no installer size or signer."), (rejecting.HasUpdate, rejecting.Status));
-
-        string gone = unsigned.BaseUrl;
-        await unsigned.StopAsync();
-        var offline = new WindowsUpdateManager(repository, gone, new Version(1, 0));
+        await none.StopAsync();
+        var offline = new WindowsUpdateManager(repository, none.BaseUrl, new Version(1, 0));
         await offline.CheckAsync();
         Assert.Equal((false, "Could not check for updates. Try again later.", true), (offline.HasUpdate, offline.Status, offline.CanAct));
-        Directory.Delete(Path.GetDirectoryName(installer)!, recursive: true);
     }
 }

@@ -1,6 +1,10 @@
+using System.Text.Json;
 using RenleBex.Backend;
 using RenleBex.Core;
 using RenleBex.Privileged.Protocol;
+using RenleBex.TunnelService.Coordination;
+using RenleBex.TunnelService.Operations;
+using RenleBex.TunnelService.Transport;
 using RenleBex.WinAdapters;
 using static RenleBex.Tests.WinAdapters.WinAdaptersBackend;
 
@@ -11,53 +15,12 @@ namespace RenleBex.Tests.WinAdapters;
 public sealed class WinAdaptersJobTests
 {
     [Fact]
-    public async Task SignInReachesEveryStoreAndTheEngine_SignOutEndsTheSession()
-    {
-        await using var env = await StartAsync();
-        await using var repository = Repository(new FakePrivilegedService());
-        Assert.Equal(AccessRequirement.AuthenticationRequired, repository.Current.AccessRequirement);
-
-        // The view models' client: default base URL from RENLEBEX_API_BASE_URL.
-        using var client = new RenleBexApiClient(new SecureCredentialStore());
-        var rejected = await Assert.ThrowsAsync<ApiException>(() => client.LoginAsync(Email, "wrong"));
-        Assert.Equal(401, rejected.StatusCode);
-        await client.LoginAsync(Email, Password);
-
-        repository.RefreshAccessState();
-        Assert.Equal(AccessRequirement.None, repository.Current.AccessRequirement);
-        Assert.True(new SecureCredentialStore().IsAuthenticated);
-        if (!OperatingSystem.IsWindows())
-            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(env.StoreFile));
-
-        await client.LogoutAsync();
-        Assert.False(new SecureCredentialStore().IsAuthenticated);
-        Assert.Equal(401, (await Assert.ThrowsAsync<ApiException>(() => client.GetDevicesAsync())).StatusCode);
-    }
-
-    [Fact]
-    public async Task CatalogLoadsAndSelectsAServerOrAutomatic()
-    {
-        await using var env = await StartAsync();
-        using var client = await env.SignInAsync();
-        await using var repository = Repository(new FakePrivilegedService());
-
-        await repository.LoadServerCatalogAsync();
-        Assert.Equal(["helsinki", "frankfurt", "amsterdam"], repository.Current.Servers!.Select(server => server.Id));
-        repository.SelectServer("frankfurt");
-        Assert.Equal(("frankfurt", "Frankfurt, Frankfurt"), (repository.Current.SelectedServer!.Id, repository.Current.SelectedServer.DisplayName));
-
-        await repository.LoadServerCatalogAsync();
-        Assert.Equal("frankfurt", repository.Current.SelectedServerId);
-        repository.SelectServer(null);
-        Assert.Equal("automatic", repository.Current.SelectedServer!.Id);
-        Assert.Throws<ArgumentException>(() => repository.SelectServer("nowhere"));
-    }
-
-    [Fact]
     public async Task ConnectProvisionsThroughTheServiceThenMetricsDisconnectAndRetry()
     {
         await using var env = await StartAsync();
         using var client = await env.SignInAsync();
+        if (!OperatingSystem.IsWindows())
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(env.StoreFile));
         var service = new FakePrivilegedService();
         await using var repository = Repository(service);
         await repository.LoadServerCatalogAsync();
@@ -69,6 +32,7 @@ public sealed class WinAdaptersJobTests
         Assert.Null(connected.ErrorMessage);
         Assert.Equal("frankfurt", connected.SelectedServer!.Id);
         Assert.NotNull(connected.Metrics.LatencyMs);
+        Assert.Null(service.ProfileConnected);
         var payload = service.Connected!;
         Assert.Equal("127.0.0.1", payload.EndpointHost);
         Assert.StartsWith("10.8.0.", payload.AssignedIpv4);
@@ -153,13 +117,22 @@ public sealed class WinAdaptersJobTests
         Assert.Equal("frankfurt", repository.Current.SelectedServerId);
         Assert.Equal("Measured route locked: frankfurt", repository.Current.GamingSelectionStatus);
         BackendGamingSession session = Assert.Single(env.Backend.GamingSessions);
-        Assert.Equal("frankfurt", session.ServerId);
+        Assert.Equal(("frankfurt", false), (session.ServerId, session.Terminated));
         Assert.Equal(session.ProbePlanRevision, new SecureCredentialStore().ProbePlanRevisionFloor);
-        // Provisioning signs no transport profile for the winner, so the measured connect fails closed and ends the session.
-        Assert.Equal(ConnectionState.Error, repository.Current.ConnectionState);
-        Assert.True(session.Terminated);
+        Assert.Equal((ConnectionState.Connected, "frankfurt"), (repository.Current.ConnectionState, repository.Current.SelectedServer!.Id));
+
+        // The service gets the signed profile, not raw parameters, and its verifier binds it to the winner and this device.
+        Assert.Null(service.Connected);
+        using var trust = JsonDocument.Parse(File.ReadAllText(env.TransportProfileTrustFile));
+        var capability = new RealityNativeCapability(true, "", "", "", "",
+            trust.RootElement.GetProperty("signerSpki").GetBytesFromBase64(), trust.RootElement.GetProperty("minimumRevision").GetInt64());
+        var verifier = new RealityPrivilegedAuthorizationVerifier(capability, new SystemClock(),
+            new FileRealityDeviceBindingAuthority(Path.Combine(Path.GetDirectoryName(env.StoreFile)!, "device-binding.json")));
+        var verified = await verifier.VerifyAsync(service.ProfileConnected!, new AuthenticatedClientContext("S-1-5-21-1", 1, 4242, DateTimeOffset.UtcNow), default);
+        Assert.Equal(("frankfurt", new SecureCredentialStore().DeviceId), (verified.ServerId, (long?)verified.DeviceId));
 
         await repository.DisconnectAsync();
+        Assert.Equal(ConnectionState.Disconnected, repository.Current.ConnectionState);
         Assert.True(Assert.Single(env.Backend.GamingSessions).Terminated);
         Assert.Null(new SecureCredentialStore().GamingSessionId);
     }

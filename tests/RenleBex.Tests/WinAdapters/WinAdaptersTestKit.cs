@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text.Json;
 using RenleBex.Backend;
 using RenleBex.Privileged.Protocol;
 using RenleBex.WinAdapters;
@@ -19,19 +18,22 @@ internal sealed class WinAdaptersBackend : IAsyncDisposable
     public const string Password = "correct horse";
     private static readonly string[] Variables = ["XDG_DATA_HOME", "LOCALAPPDATA", "RENLEBEX_API_BASE_URL"];
     private readonly Dictionary<string, string?> saved = Variables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
-    private readonly string dataHome = Directory.CreateTempSubdirectory("renlebex-winadapters-").FullName;
+    private readonly string dataHome;
 
-    private WinAdaptersBackend(BackendStub backend) => Backend = backend;
+    private WinAdaptersBackend(BackendStub backend, string dataHome) => (Backend, this.dataHome) = (backend, dataHome);
 
     public BackendStub Backend { get; }
     public string StoreFile => Path.Combine(dataHome, "RenleBex", "credentials.dat");
     public static string TrustFile => Path.Combine(AppContext.BaseDirectory, "probe-plan-trust.json");
+    // Written at start, as --transport-profile-trust-out writes it for the tunnel service.
+    public string TransportProfileTrustFile => Path.Combine(dataHome, "transport-profile-trust.json");
 
     public static async Task<WinAdaptersBackend> StartAsync(params BackendServer[] servers)
     {
-        var options = new BackendStubOptions { Accounts = { new BackendAccount(Email, Password) } };
+        string dataHome = Directory.CreateTempSubdirectory("renlebex-winadapters-").FullName;
+        var options = new BackendStubOptions { Accounts = { new BackendAccount(Email, Password) }, TransportProfileTrustOut = dataHome + "/" };
         if (servers.Length > 0) options.Servers = servers.ToList();
-        var scope = new WinAdaptersBackend(await BackendStub.StartAsync(options));
+        var scope = new WinAdaptersBackend(await BackendStub.StartAsync(options), dataHome);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", scope.dataHome);
         Environment.SetEnvironmentVariable("LOCALAPPDATA", scope.dataHome);
         Environment.SetEnvironmentVariable("RENLEBEX_API_BASE_URL", scope.Backend.BaseUrl);
@@ -61,22 +63,10 @@ internal sealed class WinAdaptersBackend : IAsyncDisposable
         (await http.SendAsync(request)).EnsureSuccessStatusCode();
     }
 
-    // probe-plan-trust.json as /work/team/probe-plan-trust.md defines it.
-    public void WriteTrust(byte[]? signingKey = null, string hostSuffix = "")
-    {
-        var document = new
-        {
-            schema_version = 1,
-            signing_keys = new[] { Convert.ToBase64String(signingKey ?? Backend.ProbePlanSubjectPublicKeyInfo) },
-            known_nodes = Backend.Reflectors.Select(reflector => new
-            {
-                server_id = reflector.ServerId,
-                host = reflector.Host + hostSuffix,
-                address = reflector.EndPoint.Address.ToString()
-            })
-        };
-        File.WriteAllText(TrustFile, JsonSerializer.Serialize(document));
-    }
+    // The app's probe-plan-trust.json (read by InstalledProbePlanTrust.Load), by the stand-in's writer.
+    public void WriteTrust(byte[]? signingKey = null, string hostSuffix = "") =>
+        TrustFiles.WriteProbePlanTrust(TrustFile, signingKey ?? Backend.ProbePlanSubjectPublicKeyInfo,
+            Backend.Reflectors.Select(reflector => reflector with { Host = reflector.Host + hostSuffix }));
 
     public static byte[] ForeignSigningKey() => ECDsa.Create(ECCurve.NamedCurves.nistP256).ExportSubjectPublicKeyInfo();
 
