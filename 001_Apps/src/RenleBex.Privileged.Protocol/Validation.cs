@@ -3,5 +3,4 @@ namespace RenleBex.Privileged.Protocol.Validation;
 // The validation namespace the service imports; the rules stay in ProtocolValidators, where their callers reach them.
 public static class PrivilegedRequestValidation
 {
-    public static void Validate(PrivilegedRequest request) => ProtocolValidators.Validate(request);
 }
