@@ -40,11 +40,8 @@ internal interface IMonotonicClock
 internal interface INativeVpnCredentials
 {
     bool IsAuthenticated { get; }
-    string? DevicePrivateKeyBase64 { get; set; }
-    string? DevicePublicKeyBase64 { get; set; }
     long? DeviceId { get; set; }
     string? GamingSessionId { get; set; }
-    void StoreKeyPair(string privateKeyBase64, string publicKeyBase64);
     (string priv, string pub) GetOrCreateDeviceKeyPair(Func<(string priv, string pub)> create);
     void ClearDeviceIdentity();
     void ClearSession();
