@@ -150,7 +150,6 @@ internal sealed class TshMachine(TshClock clock, string enginePath) :
         AdapterPresent ? [new WindowsAdapterDevice(@"SWD\Wintun\{1}", "RenleBex", ["Wintun"], Luid)] : [];
     public void RemoveDevice(string exactInstanceId) => AdapterPresent &= AdapterStuck;
 
-    public RoutePolicyReceipt? InstallEndpointExceptionAndBlackholeSplitDefaults(string endpointHost, int endpointPort) => null;
     public RoutePolicyReceipt? BindVpnRoutes(RoutePolicyReceipt receipt, ulong adapterLuid, ImmutableArray<string> allowedIps)
     {
         RoutesBound = AdapterPresent;

@@ -54,7 +54,6 @@ public interface IFirewallArtifactAuthority : ITunnelArtifactAuthority { }
 /// <summary>The IP Helper route work behind <see cref="WindowsRouteKillSwitchAuthority"/>.</summary>
 public interface IWindowsRoutePolicyNative
 {
-    RoutePolicyReceipt? InstallEndpointExceptionAndBlackholeSplitDefaults(string endpointHost, int endpointPort);
     RoutePolicyReceipt? BindVpnRoutes(RoutePolicyReceipt receipt, ulong adapterLuid, ImmutableArray<string> allowedIps);
     bool VerifyFailClosed(RoutePolicyReceipt receipt, ulong adapterLuid);
     void RemoveExact(RoutePolicyReceipt receipt, ulong? adapterLuid);
