@@ -8,6 +8,4 @@ public sealed class RedactedSecrets
     }
 
     public static RedactedSecrets Empty { get; } = new();
-
-    public override string ToString() => "[redacted]";
 }
