@@ -27,7 +27,6 @@ internal sealed class GamingAccelerationCoordinator : IGamingAccelerationCoordin
     private readonly IGamingControlPlaneClient reflector;
     private readonly InstalledProbePlanTrust knownNodeResolver;
     private readonly PassiveDiagnosticsOrchestrator orchestrator;
-    private readonly Func<DateTimeOffset> utcNow;
     private readonly GamingNodeScorer scorer = new();
     private readonly GamingSessionNodeLock nodeLock = new();
 
@@ -35,14 +34,12 @@ internal sealed class GamingAccelerationCoordinator : IGamingAccelerationCoordin
         IGamingControlPlaneClient reflector,
         InstalledProbePlanTrust knownNodeResolver,
         IProbePlanRevisionGate planRevisionGate,
-        IReadOnlyDiagnosticsSource diagnosticsSource,
-        Func<DateTimeOffset>? utcNow = null)
+        IReadOnlyDiagnosticsSource diagnosticsSource)
     {
         this.reflector = reflector;
         this.knownNodeResolver = knownNodeResolver;
-        this.utcNow = utcNow ?? (() => DateTimeOffset.UtcNow);
         orchestrator = new PassiveDiagnosticsOrchestrator(
-            knownNodeResolver.Verifier, planRevisionGate, [diagnosticsSource], this.utcNow);
+            knownNodeResolver.Verifier, planRevisionGate, [diagnosticsSource], () => DateTimeOffset.UtcNow);
     }
 
     public async Task<GamingNodeSelectionDecision> SelectAndLockAsync(long deviceId, string sessionId, CancellationToken ct)
@@ -58,7 +55,7 @@ internal sealed class GamingAccelerationCoordinator : IGamingAccelerationCoordin
             downloaded.Envelope, sessionId, DiagnosticPhase.PreConnect, ct).ConfigureAwait(false);
         await reflector.AcceptProbePlanAsync(deviceId, plan.Revision, downloaded.EnvelopeSha256, ct).ConfigureAwait(false);
 
-        DateTimeOffset now = utcNow();
+        DateTimeOffset now = DateTimeOffset.UtcNow;
         var ranks = candidates.Candidates.ToDictionary(
             candidate => candidate.ServerId, candidate => candidate.AutomaticRank, StringComparer.Ordinal);
         var measurements = GamingMeasurementAssembler.Assemble(plan, snapshot, ranks, now);
