@@ -14,11 +14,9 @@ internal sealed class OwnedReflectorDiagnosticsSource : IReadOnlyDiagnosticsSour
     private readonly InstalledProbePlanTrust knownNodes;
 
     public OwnedReflectorDiagnosticsSource()
-        : this(InstalledProbePlanTrust.Load(AppContext.BaseDirectory))
     {
+        knownNodes = InstalledProbePlanTrust.Load(AppContext.BaseDirectory);
     }
-
-    internal OwnedReflectorDiagnosticsSource(InstalledProbePlanTrust knownNodes) => this.knownNodes = knownNodes;
 
     public async Task<IReadOnlyList<NetworkObservation>> CaptureAsync(
         VerifiedProbePlan plan,
