@@ -17,10 +17,7 @@ public sealed class SecureCredentialStore
     public SecureCredentialStore()
     {
         // %LOCALAPPDATA% on Windows, $XDG_DATA_HOME (or ~/.local/share) elsewhere.
-        string? windowsData = OperatingSystem.IsWindows() ? Environment.GetEnvironmentVariable("LOCALAPPDATA") : null;
-        string root = string.IsNullOrEmpty(windowsData)
-            ? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify)
-            : windowsData;
+        string root = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
         path = Path.Combine(root, "RenleBex", "credentials.dat");
     }
 
