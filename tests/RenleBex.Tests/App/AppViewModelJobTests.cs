@@ -62,7 +62,7 @@ public sealed class AppViewModelJobTests
         bool authenticated = false;
         login.Authenticated += (_, _) => authenticated = true;
         await login.SubmitFromEnterAsync();
-        Assert.Equal(("Enter your email and password.", Visibility.Visible), (login.ErrorMessage, login.HasError));
+        Assert.Equal((null, Visibility.Collapsed), (login.ErrorMessage, login.HasError));
         login.SetEmail($" {Email} ");
         login.SetPassword("wrong");
         Assert.Equal(Visibility.Collapsed, login.HasError);

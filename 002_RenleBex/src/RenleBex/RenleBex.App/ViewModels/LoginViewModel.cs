@@ -67,11 +67,6 @@ public sealed class LoginViewModel : INotifyPropertyChanged, IDisposable
     {
         if (!CanSubmit)
         {
-            if (!isSubmitting)
-            {
-                errorMessage = "Enter your email and password.";
-                RaiseAll();
-            }
             return;
         }
 
