@@ -23,25 +23,24 @@ public static class FwpUClnt
 
     public enum FWP_ACTION_TYPE : uint { FWP_ACTION_BLOCK = 0x1001, FWP_ACTION_PERMIT = 0x1002 }
 
-    public enum FWP_DATA_TYPE : uint { FWP_EMPTY = 0, FWP_UINT8 = 1, FWP_UINT16 = 2, FWP_UINT32 = 3, FWP_UINT64 = 4, FWP_BYTE_BLOB_TYPE = 12 }
+    public enum FWP_DATA_TYPE : uint { FWP_UINT8 = 1, FWP_UINT16 = 2, FWP_UINT32 = 3, FWP_UINT64 = 4, FWP_BYTE_BLOB_TYPE = 12 }
 
     public enum FWP_MATCH_TYPE : uint { FWP_MATCH_EQUAL = 0 }
 
-    [Flags] public enum FWPM_FILTER_FLAG : uint { FWPM_FILTER_FLAG_NONE = 0, FWPM_FILTER_FLAG_PERSISTENT = 1 }
+    [Flags] public enum FWPM_FILTER_FLAG : uint { FWPM_FILTER_FLAG_PERSISTENT = 1 }
 
     [Flags] public enum FWPM_PROVIDER_FLAG : uint { FWPM_PROVIDER_FLAG_PERSISTENT = 1 }
 
     [Flags] public enum FWPM_SUBLAYER_FLAG : uint { FWPM_SUBLAYER_FLAG_PERSISTENT = 1 }
 
-    /// <summary>Transaction flags: 0 is read/write, FWPM_TXN_READ_ONLY is 1.</summary>
-    public enum FWPM_TXN : uint { FWPM_TXN_READ_WRITE = 0, FWPM_TXN_READ_ONLY = 1 }
+    /// <summary>Transaction flags: 0 is read/write.</summary>
+    public enum FWPM_TXN : uint { FWPM_TXN_READ_WRITE = 0 }
 
     /// <summary>Filter engine handle.</summary>
     [StructLayout(LayoutKind.Sequential)]
     public readonly struct HFWPENG(IntPtr handle)
     {
         private readonly IntPtr handle = handle;
-        public IntPtr DangerousGetHandle() => handle;
     }
 
     /// <summary>Owned filter engine session, closed with FwpmEngineClose0.</summary>
@@ -73,7 +72,7 @@ public static class FwpUClnt
     {
         public FWP_DATA_TYPE type;
         private IntPtr data;
-        public byte uint8 { readonly get => (byte)data; set => data = value; }
+        public byte uint8 { set => data = value; }
     }
 
     /// <summary>FWP_CONDITION_VALUE0: as FWP_VALUE0; UINT64 and byte blobs are pointers the caller keeps alive.</summary>
@@ -82,9 +81,9 @@ public static class FwpUClnt
     {
         public FWP_DATA_TYPE type;
         private IntPtr data;
-        public byte uint8 { readonly get => (byte)data; set => data = value; }
-        public ushort uint16 { readonly get => (ushort)data; set => data = value; }
-        public uint uint32 { readonly get => (uint)data; set => data = (nint)value; }
+        public byte uint8 { set => data = value; }
+        public ushort uint16 { set => data = value; }
+        public uint uint32 { set => data = (nint)value; }
 
         public SafeCoTaskMemStruct<ulong>? uint64
         {
@@ -94,7 +93,6 @@ public static class FwpUClnt
 
         public SafeCoTaskMemStruct<FWP_BYTE_BLOB>? byteBlob
         {
-            readonly get => type == FWP_DATA_TYPE.FWP_BYTE_BLOB_TYPE && data != IntPtr.Zero ? new SafeCoTaskMemStruct<FWP_BYTE_BLOB>(data, false, Marshal.SizeOf<FWP_BYTE_BLOB>()) : null;
             set => data = value?.DangerousGetHandle() ?? IntPtr.Zero;
         }
     }
@@ -185,24 +183,10 @@ public static class FwpUClnt
     }
 
     /// <summary>WFP-allocated arrays of struct pointers from an enumeration, freed with FwpmFreeMemory0.</summary>
-    public sealed class SafeFwpmArray<T> : IReadOnlyList<T>, IDisposable where T : struct
+    public sealed class SafeFwpmArray<T> : IEnumerable<T>, IDisposable where T : struct
     {
         private readonly List<(IntPtr Block, int Count)> blocks = [];
         internal void Add(IntPtr block, int count) => blocks.Add((block, count));
-        public int Count => blocks.Sum(value => value.Count);
-
-        public T this[int index]
-        {
-            get
-            {
-                foreach (var (block, count) in blocks)
-                {
-                    if (index < count) return Marshal.PtrToStructure<T>(Marshal.ReadIntPtr(block, index * IntPtr.Size));
-                    index -= count;
-                }
-                throw new ArgumentOutOfRangeException(nameof(index));
-            }
-        }
 
         public IEnumerator<T> GetEnumerator()
         {

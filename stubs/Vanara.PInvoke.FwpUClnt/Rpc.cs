@@ -6,8 +6,6 @@ public static class Rpc
     /// <summary>RPC authentication services (rpcdce.h).</summary>
     public enum RPC_C_AUTHN : uint
     {
-        RPC_C_AUTHN_NONE = 0,
-        RPC_C_AUTHN_WINNT = 10,
         RPC_C_AUTHN_DEFAULT = 0xFFFFFFFF,
     }
 }
