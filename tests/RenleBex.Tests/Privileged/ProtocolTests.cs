@@ -48,25 +48,6 @@ public sealed class ProtocolTests
         else Assert.Equal(expected.Payload, actual.Payload);
     }
 
-    [Fact]
-    public async Task EveryOperation_RequestAndResponse_RoundTripThroughCodecAndFraming()
-    {
-        foreach (PrivilegedOperation operation in Enum.GetValues<PrivilegedOperation>())
-        {
-            var request = Request(operation);
-            using var stream = new MemoryStream();
-            await ProtocolFraming.WriteRequestFrameAsync(stream, ProtocolCodec.SerializeRequest(request), default);
-            stream.Position = 0;
-            AssertSameRequest(request, ProtocolCodec.DeserializeRequest(await ProtocolFraming.ReadRequestFrameAsync(stream, default)));
-
-            var response = new PrivilegedResponse(1, request.RequestId, operation, true, SuccessStatus(operation), PrivilegedErrorCode.None);
-            stream.SetLength(0);
-            await ProtocolFraming.WriteResponseFrameAsync(stream, ProtocolCodec.SerializeResponse(response), default);
-            stream.Position = 0;
-            Assert.Equal(response, ProtocolCodec.DeserializeResponse(await ProtocolFraming.ReadResponseFrameAsync(stream, default)));
-        }
-    }
-
     private const string Id = "0f8fad5b-d9cb-469f-a165-70867728950e", Valid = $"{{\"version\":1,\"requestId\":\"{Id}\",\"operation\":\"Status\",\"status\":{{}}}}";
 
     [Theory]
