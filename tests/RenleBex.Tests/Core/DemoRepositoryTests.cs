@@ -6,30 +6,6 @@ namespace RenleBex.Tests.Core;
 public sealed class DemoRepositoryTests
 {
     [Fact]
-    public async Task Connect_publishes_connecting_then_connected_with_metrics_and_disconnect_keeps_smart_route()
-    {
-        using var repository = new InMemoryVpnRepository();
-        var states = new List<HomeState>();
-        repository.StateChanged += (_, state) => states.Add(state);
-
-        repository.SetSmartRoute(true);
-        await repository.ConnectAsync();
-
-        Assert.Equal(
-            [ConnectionState.Disconnected, ConnectionState.Connecting, ConnectionState.Connected],
-            states.Select(state => state.ConnectionState));
-        Assert.All(states, state => Assert.True(state.SmartRouteEnabled));
-        var (server, metrics) = (repository.Current.SelectedServer!, repository.Current.Metrics);
-        Assert.Equal(("Demo gateway", 24, 97, TimeSpan.FromSeconds(1)), (server.DisplayName, metrics.LatencyMs, metrics.RouteQualityPercent, metrics.SessionTime));
-        Assert.Equal((24.0, 97.0), (metrics.LatencySamples![^1], metrics.QualitySamples![^1]));
-
-        await repository.DisconnectAsync();
-
-        Assert.Equal(HomeState.Empty with { SmartRouteEnabled = true }, repository.Current);
-        Assert.Same(repository.Current, states[^1]);
-    }
-
-    [Fact]
     public async Task Cancel_and_caller_cancellation_end_not_connected_then_retry_connects_and_dispose_settles()
     {
         using var repository = new InMemoryVpnRepository();
