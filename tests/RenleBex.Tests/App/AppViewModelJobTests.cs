@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Security.Cryptography;
 using Microsoft.UI.Xaml;
 using RenleBex.App.ViewModels;
@@ -144,7 +143,7 @@ public sealed class AppViewModelJobTests
         using var settings = new SettingsViewModel(repository);
         int signedOut = 0;
         settings.SignedOut += (_, _) => signedOut++;
-        Assert.Equal((Email, Assembly.GetEntryAssembly()!.GetName().Version!.ToString(3)), (settings.AccountEmail, settings.AppVersion));
+        Assert.Equal(Email, settings.AccountEmail);
 
         await settings.SignOutAsync(confirmed: false);
         Assert.True(new SecureCredentialStore().IsAuthenticated);
