@@ -6,14 +6,20 @@ using RenleBex.Core.Transport;
 
 namespace RenleBex.Tests.Core;
 
-// Test signing authority: a fresh P-256 key, low-S P1363 signatures, and valid sample bodies.
+// Test signing authority: a fresh P-256 key (or a given one), low-S P1363 signatures, and valid sample bodies.
 internal sealed class CoreTestSigning : IDisposable
 {
     private static readonly BigInteger Order = BigInteger.Parse(
         "0FFFFFFFF00000000FFFFFFFFFFFFFFFFBCE6FAADA7179E84F3B9CAC2FC632551",
         System.Globalization.NumberStyles.HexNumber);
 
-    private readonly ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private readonly ECDsa key;
+
+    public CoreTestSigning() : this(ECDsa.Create(ECCurve.NamedCurves.nistP256))
+    {
+    }
+
+    public CoreTestSigning(ECDsa key) => this.key = key;
 
     public byte[] Spki => key.ExportSubjectPublicKeyInfo();
 

@@ -1,13 +1,13 @@
 using System.Collections.Immutable;
 using System.Diagnostics;
 using System.Net;
-using System.Numerics;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using NSec.Cryptography;
 using RenleBex.Core.Transport;
 using RenleBex.Privileged.Protocol;
+using RenleBex.Tests.Core;
 using RenleBex.TunnelService.Coordination;
 using RenleBex.TunnelService.Operations;
 
@@ -98,19 +98,7 @@ internal sealed class RealityTestRig : IDisposable
                 new AwgObfuscationProfile(4, 40, 70, 0, 0, 0, 0, "1", "2", "3", "4")),
             new RealityTransportProfile("127.0.0.1", 443, Guid.NewGuid().ToString("D"), new string('A', 43), "0123456789abcdef",
                 "www.hetzner.com", "chrome", "xtls-rprx-vision", "raw", "none", "reality"));
-        var unsigned = new SignedTransportProfileEnvelope(1, TransportProfileKeyId.FromSubjectPublicKeyInfo(signer.ExportSubjectPublicKeyInfo()),
-            TransportProfileEnvelopeVerifier.RequiredAlgorithm, body, "", "");
-        var signature = signer.SignData(TransportProfileCanonicalEncoding.Encode(unsigned), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        var order = BigInteger.Parse("00FFFFFFFF00000000FFFFFFFFFFFFFFFFBCE6FAADA7179E84F3B9CAC2FC632551", System.Globalization.NumberStyles.HexNumber);
-        var s = new BigInteger(signature.AsSpan(32), isUnsigned: true, isBigEndian: true);
-        if (s > order / 2)
-        {
-            var low = (order - s).ToByteArray(isUnsigned: true, isBigEndian: true);
-            signature.AsSpan(32).Clear();
-            low.CopyTo(signature.AsSpan(64 - low.Length));
-        }
-        var signed = unsigned with { SignatureBase64 = Convert.ToBase64String(signature) };
-        signed = signed with { EnvelopeSha256 = TransportProfileEnvelopeDigest.ComputeSha256(signed) };
+        var signed = new CoreTestSigning(signer).SignTransport(body);
         return JsonSerializer.Serialize(signed, new JsonSerializerOptions(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower });
     }
 
