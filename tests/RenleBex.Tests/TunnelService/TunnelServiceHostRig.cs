@@ -76,8 +76,6 @@ internal sealed class TshHost : IAsyncDisposable
         Worker = Provider.GetServices<IHostedService>().OfType<TunnelServiceWorker>().Single();
     }
 
-    public string StatePath => Provider.GetRequiredService<IRuntimeStatePathPolicy>().StateFilePath;
-
     public Task StartAsync() => Worker.StartAsync(CancellationToken.None);
 
     public Task<RuntimeState> LoadStateAsync() =>
@@ -104,12 +102,6 @@ internal sealed class TshHost : IAsyncDisposable
         4, 40, 70, 0, 0, 0, 0, "1", "2", "3", "4");
 
     public static string Key(byte seed) => Convert.ToBase64String(Enumerable.Repeat(seed, 32).ToArray());
-
-    public static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
-        Assert.True(condition());
-    }
 
     public async ValueTask DisposeAsync()
     {

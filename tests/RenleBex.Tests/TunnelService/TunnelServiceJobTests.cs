@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using RenleBex.Privileged.Protocol;
+using RenleBex.Tests.WinAdapters;
 using RenleBex.TunnelService.Bootstrap;
 using RenleBex.TunnelService.Coordination;
 using RenleBex.TunnelService.Hosting;
@@ -74,8 +75,8 @@ public sealed class TunnelServiceJobTests
 
         host.Machine.OwnerExit!();
 
-        await TshHost.Until(() => host.Machine.IsClean);
-        await TshHost.Until(() => host.LoadStateAsync().Result.Phase == RuntimePhase.Clean);
+        await WinAdaptersBackend.WaitUntilAsync(() => host.Machine.IsClean);
+        await WinAdaptersBackend.WaitUntilAsync(() => host.LoadStateAsync().Result.Phase == RuntimePhase.Clean);
         Assert.Equal(PrivilegedStatus.Clean, (await host.SendAsync(new StatusPayload()))!.Status);
     }
 
