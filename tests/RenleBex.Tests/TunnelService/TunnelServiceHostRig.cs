@@ -66,6 +66,7 @@ internal sealed class TshHost : IAsyncDisposable
         services.AddSingleton<IDnsArtifactAuthority>(Machine);
         services.AddSingleton<IOwnerProcessMonitor>(Machine);
         services.AddSingleton(new WindowsNamedPipeFactory(Pipes.Create));
+        services.AddSingleton<IPipeSessionFaultSink>(Pipes);
         services.AddSingleton(provider => new PrivilegedTunnelOperations(
             provider.GetRequiredService<ITunnelEngineController>(), provider.GetRequiredService<IEngineArtifactVerifier>(),
             provider.GetRequiredService<IServiceControlAuthority>(), provider.GetRequiredService<IAdapterCleanupAuthority>(),
@@ -208,9 +209,12 @@ internal sealed class TshPathTrust : IBinaryTrustVerifier
 }
 
 /// <summary>Pipe instances that each carry one client request; the reply is what the service wrote before disconnecting.</summary>
-internal sealed class TshPipeHub
+internal sealed class TshPipeHub : IPipeSessionFaultSink
 {
     private readonly Channel<(byte[] Frame, TaskCompletionSource<byte[]> Reply)> clients = Channel.CreateUnbounded<(byte[], TaskCompletionSource<byte[]>)>();
+    public PipeSessionFault? Fault;
+
+    public void TryReport(PipeSessionFault fault) => Fault = fault;
 
     public INamedPipeHandle Create() => new Pipe(this);
 

@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json.Nodes;
 using RenleBex.Privileged.Protocol;
+using RenleBex.Tests.WinAdapters;
 using RenleBex.TunnelService.Coordination;
 using RenleBex.TunnelService.Transport;
 
@@ -153,6 +154,7 @@ public sealed class TunnelServiceRuleTests
 
         Assert.Null(await host.SendAsync(new StatusPayload()));
         Assert.Null(await host.Pipes.SendRawAsync(malformed));
+        await WinAdaptersBackend.WaitUntilAsync(() => host.Pipes.Fault == PipeSessionFault.MalformedClient);
 
         Assert.Equal(PrivilegedStatus.Clean, (await host.SendAsync(new StatusPayload()))!.Status);
     }
