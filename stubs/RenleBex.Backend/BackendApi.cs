@@ -320,7 +320,7 @@ internal sealed class BackendApi : IDisposable
             DateTimeOffset issuedAt = NextRevision();
             PlanTarget[] targets = servers.Where(s => s.Server.Available)
                 .OrderBy(s => s.Server.AutomaticRank).ThenBy(s => s.Server.Id, StringComparer.Ordinal)
-                .Select(s => new PlanTarget(s.Reflector.Id, s.Reflector.Host, s.Reflector.EndPoint.Port, 0, 0, s.Server.Id))
+                .Select(s => new PlanTarget(s.Reflector.Id, s.Reflector.Host, s.Reflector.EndPoint.Port, s.Server.Id))
                 .ToArray();
             SignedPlan plan = Signer.Sign(lastRevision, issuedAt, issuedAt + ProbePlanLifetime, SampleCount, PerSampleTimeout, targets);
             plans.Add(new IssuedPlan(device.Id, plan));
