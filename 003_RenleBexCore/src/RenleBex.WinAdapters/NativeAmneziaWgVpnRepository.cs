@@ -159,14 +159,14 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
             lock (stateLock)
             {
                 ThrowIfDisposedLocked();
-                if (current.ConnectionState != ConnectionState.Disconnected &&
-                    current.ConnectionState != ConnectionState.Error)
+                if (current.ConnectionState != ConnectionState.Connecting)
                 {
                     return;
                 }
 
                 snapshot = snapshot with
                 {
+                    ConnectionState = current.ConnectionState,
                     SmartRouteEnabled = current.SmartRouteEnabled,
                     SelectedServerId = current.SelectedServerId,
                     SelectedServer = current.SelectedServer,
@@ -397,7 +397,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
                 RequireGamingWinnerBinding(peer, selection!);
             }
             deviceId = credentials.DeviceId;
-            normalizedServerId = selection ?? Current.SelectedServerId ?? "helsinki";
+            normalizedServerId = selection ?? Current.SelectedServerId ?? "automatic";
 
             await TryRecordTransportDiagnosticAsync(deviceId, new TransportDiagnosticEvent(
                 connectionId,

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using RenleBex.Core;
 using RenleBex.Privileged.Protocol;
 using RenleBex.WinAdapters;
@@ -91,6 +93,30 @@ public sealed class WinAdaptersFailureTests
         await repository.ConnectAsync();
         Assert.Equal("Sign in before starting a secure connection.", repository.Current.ErrorMessage);
         Assert.Null(service.Connected);
+    }
+
+    [Fact]
+    public async Task AnErrorWhoseDetailIsNotTextIsStillAnApiExceptionWithItsStatus()
+    {
+        await using var env = await StartAsync();
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        Task answering = Task.Run(async () =>
+        {
+            HttpListenerContext context = await server.GetContextAsync();
+            context.Response.StatusCode = 422;
+            await context.Response.OutputStream.WriteAsync("{\"detail\":[{\"loc\":[\"body\",\"email\"],\"msg\":\"field required\"}]}"u8.ToArray());
+            context.Response.Close();
+        });
+
+        using var client = new RenleBexApiClient(new SecureCredentialStore(), $"http://127.0.0.1:{port}");
+        ApiException error = await Assert.ThrowsAsync<ApiException>(() => client.LoginAsync(Email, Password));
+        Assert.Equal(422, error.StatusCode);
+        await answering;
     }
 
     [Fact]

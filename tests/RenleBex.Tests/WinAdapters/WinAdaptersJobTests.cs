@@ -68,8 +68,9 @@ public sealed class WinAdaptersJobTests
         await using var env = await StartAsync();
         using var client = await env.SignInAsync();
         await using var repository = Repository(new FakePrivilegedService());
-        await repository.LoadServerCatalogAsync();
+        // Connect fetches the catalog itself, before any Home visit loaded it.
         await repository.ConnectAsync();
+        Assert.Equal(ConnectionState.Connected, repository.Current.ConnectionState);
         await repository.DisconnectAsync();
 
         var store = new SecureCredentialStore();

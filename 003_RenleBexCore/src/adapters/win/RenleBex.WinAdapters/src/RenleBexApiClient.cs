@@ -434,7 +434,7 @@ public sealed class RenleBexApiClient : IGamingControlPlaneClient, IDisposable
             using JsonDocument document = JsonDocument.Parse(raw);
             return document.RootElement.TryGetProperty("detail", out JsonElement detail) ? detail.GetString() : null;
         }
-        catch (JsonException) { return null; }
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException) { return null; }
     }
 
     // Empty bodies (e.g. 204 No Content responses) yield an empty object,
@@ -442,8 +442,8 @@ public sealed class RenleBexApiClient : IGamingControlPlaneClient, IDisposable
     private static async Task<JsonElement> ParseJsonAsync(HttpResponseMessage response, CancellationToken ct)
     {
         string raw = await response.Content.ReadAsStringAsync(ct);
-        if (string.IsNullOrWhiteSpace(raw)) return JsonDocument.Parse("{}").RootElement;
-        return JsonDocument.Parse(raw).RootElement;
+        using JsonDocument document = JsonDocument.Parse(string.IsNullOrWhiteSpace(raw) ? "{}" : raw);
+        return document.RootElement.Clone();
     }
 
     private static string? ReadSessionCookie(HttpResponseMessage response)
