@@ -51,6 +51,9 @@ public sealed class TunnelServiceRuleTests
             await store.SaveAsync(running, CancellationToken.None);
             Assert.Equal(running, await new RuntimeStateStore(paths, clock).LoadAsync(CancellationToken.None));
             Assert.Contains("\"Running\"", File.ReadAllText(paths.StateFilePath));
+            File.SetUnixFileMode(paths.StateFilePath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
+            Assert.Equal((RuntimePhase.CleanupFailed, "StateFileUntrusted"), Failure(await store.LoadAsync(CancellationToken.None)));
+            await store.SaveAsync(running, CancellationToken.None);
 
             var document = JsonNode.Parse(File.ReadAllText(paths.StateFilePath))!;
             document["state"]!["phase"] = "Clean";

@@ -57,7 +57,7 @@ public sealed class RuntimeStateStore : IRuntimeStateStore
         try
         {
             RuntimeStateFileSecurity.ValidateExistingComponents(fullPath);
-            RuntimeStateFileSecurity.EnsureSecureFile(fullPath);
+            RuntimeStateFileSecurity.VerifySecureFile(fullPath);
             var file = new FileInfo(fullPath);
             if (file.Length is < 2 or > MaxBytes) return RuntimeState.FailClosed("StateFileInvalid", clock.UtcNow);
             bytes = await File.ReadAllBytesAsync(fullPath, cancellationToken).ConfigureAwait(false);
@@ -171,6 +171,18 @@ public static class RuntimeStateFileSecurity
             return;
         }
         File.SetUnixFileMode(full, OwnerFile);
+        if (File.GetUnixFileMode(full) != OwnerFile) throw new UnauthorizedAccessException("Runtime state file is not owner-only.");
+    }
+
+    /// <summary>Rejects an existing file that is not already secured as <see cref="EnsureSecureFile"/> leaves it.</summary>
+    public static void VerifySecureFile(string path)
+    {
+        var full = Path.GetFullPath(path);
+        if (OperatingSystem.IsWindows())
+        {
+            Verify(new FileInfo(full).GetAccessControl());
+            return;
+        }
         if (File.GetUnixFileMode(full) != OwnerFile) throw new UnauthorizedAccessException("Runtime state file is not owner-only.");
     }
 

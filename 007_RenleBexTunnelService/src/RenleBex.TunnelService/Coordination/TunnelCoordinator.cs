@@ -72,6 +72,8 @@ public sealed class TunnelCoordinator : ICoordinatorCommands, ICoordinatorLifecy
                 return existing.Task;
             }
             var task = Submit(new ConnectCommand(requestId, payload, owner, cancellationToken));
+            // A connect the full queue refused never ran: a retry with the same id may still run it.
+            if (task.IsCompletedSuccessfully && task.Result.ErrorCode == "QueueFull") return task;
             var entry = new RequestEntry(commitment, task);
             requestResults.Add(requestId, entry);
             _ = task.ContinueWith(

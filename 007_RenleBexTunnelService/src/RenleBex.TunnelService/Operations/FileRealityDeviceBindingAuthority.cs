@@ -31,7 +31,7 @@ public sealed class FileRealityDeviceBindingAuthority : IRealityDeviceBindingAut
             if (File.Exists(fullPath))
             {
                 RuntimeStateFileSecurity.ValidateExistingComponents(fullPath);
-                RuntimeStateFileSecurity.EnsureSecureFile(fullPath);
+                RuntimeStateFileSecurity.VerifySecureFile(fullPath);
                 // An unreadable binding rejects rather than binding a new identity.
                 var existing = JsonSerializer.Deserialize<Binding>(await File.ReadAllBytesAsync(fullPath, token).ConfigureAwait(false), Options);
                 if (existing is null) return false;

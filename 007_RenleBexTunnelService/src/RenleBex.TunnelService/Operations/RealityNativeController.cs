@@ -75,11 +75,19 @@ public sealed class HashPinnedXrayProcessController : IRealityXrayController
                 "wfp-lease-pending",
                 ProcessStartTimeUtc: startTimeUtc);
         }
-        catch
+        catch (Exception startError)
         {
-            if (processId is not null) await runner.StopAsync(processId.Value, executable, CancellationToken.None)
-                .ConfigureAwait(false);
-            TryDelete(configPath); throw;
+            try
+            {
+                if (processId is not null) await runner.StopAsync(processId.Value, executable, CancellationToken.None)
+                    .ConfigureAwait(false);
+            }
+            catch (Exception stopError)
+            {
+                throw new AggregateException("Xray start failed and its stop failed.", startError, stopError);
+            }
+            finally { TryDelete(configPath); }
+            throw;
         }
     }
 

@@ -17,7 +17,7 @@ public sealed class WindowsRealityUnderlayResolver : IWindowsRealityUnderlayReso
             throw new InvalidOperationException("REALITY underlay interface identity was not confirmed.");
         }
         var names = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
-            .Where(value => value.GetIPProperties().GetIPv4Properties()?.Index == interfaceIndex)
+            .Where(value => value.Supports(System.Net.NetworkInformation.NetworkInterfaceComponent.IPv4) && value.GetIPProperties().GetIPv4Properties()?.Index == interfaceIndex)
             .Take(2)
             .ToArray();
         if (names.Length != 1

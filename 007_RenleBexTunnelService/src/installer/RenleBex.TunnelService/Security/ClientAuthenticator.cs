@@ -554,6 +554,8 @@ public sealed class WindowsBinaryTrustVerifier : IBinaryTrustVerifier
         var before = Native.GetIdentity(windows.ImageFileHandle);
         using var duplicate = Native.Duplicate(windows.ImageFileHandle);
         await using var stream = new FileStream(duplicate, FileAccess.Read, 4096, isAsync: false);
+        // The duplicate shares the image handle's file position, which an earlier check left at its end.
+        stream.Position = 0;
         var actual = Convert.ToHexString(
             await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false));
         using var current = Native.CreateFile(

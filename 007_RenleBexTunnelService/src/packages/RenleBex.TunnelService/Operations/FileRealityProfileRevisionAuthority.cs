@@ -32,7 +32,7 @@ public sealed class FileRealityProfileRevisionAuthority : IRealityProfileRevisio
             if (File.Exists(fullPath))
             {
                 RuntimeStateFileSecurity.ValidateExistingComponents(fullPath);
-                RuntimeStateFileSecurity.EnsureSecureFile(fullPath);
+                RuntimeStateFileSecurity.VerifySecureFile(fullPath);
                 FileInfo file = new(fullPath);
                 if (file.Attributes.HasFlag(FileAttributes.ReparsePoint) || file.Length is < 2 or > MaxBytes)
                     throw new InvalidDataException("REALITY revision authority is unsafe.");

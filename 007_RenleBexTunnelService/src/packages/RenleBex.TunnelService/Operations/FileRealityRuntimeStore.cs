@@ -19,7 +19,7 @@ public sealed class FileRealityRuntimeStore : IRealityRuntimeStore
     {
         if (!File.Exists(fullPath)) return null;
         RuntimeStateFileSecurity.ValidateExistingComponents(fullPath);
-        RuntimeStateFileSecurity.EnsureSecureFile(fullPath);
+        RuntimeStateFileSecurity.VerifySecureFile(fullPath);
         FileInfo file = new(fullPath);
         if (file.Attributes.HasFlag(FileAttributes.ReparsePoint)
             || file.Length is < 2 or > MaxBytes)

@@ -17,8 +17,8 @@ internal sealed class WindowsRealityNetworkNative : IWindowsRealityNetworkNative
         var result = new List<RealityAdapterSnapshot>();
         foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
         {
-            var interfaceIndex = adapter.GetIPProperties().GetIPv4Properties()?.Index ??
-                adapter.GetIPProperties().GetIPv6Properties()?.Index;
+            var interfaceIndex = (adapter.Supports(NetworkInterfaceComponent.IPv4) ? adapter.GetIPProperties().GetIPv4Properties()?.Index : null) ??
+                (adapter.Supports(NetworkInterfaceComponent.IPv6) ? adapter.GetIPProperties().GetIPv6Properties()?.Index : null);
             if (interfaceIndex is null or <= 0)
             {
                 continue;
@@ -86,8 +86,8 @@ internal sealed class WindowsRealityNetworkNative : IWindowsRealityNetworkNative
         }
 
         var matches = NetworkInterface.GetAllNetworkInterfaces()
-            .Where(value => (uint?)value.GetIPProperties().GetIPv4Properties()?.Index == interfaceIndex ||
-                (uint?)value.GetIPProperties().GetIPv6Properties()?.Index == interfaceIndex)
+            .Where(value => (value.Supports(NetworkInterfaceComponent.IPv4) && (uint?)value.GetIPProperties().GetIPv4Properties()?.Index == interfaceIndex) ||
+                (value.Supports(NetworkInterfaceComponent.IPv6) && (uint?)value.GetIPProperties().GetIPv6Properties()?.Index == interfaceIndex))
             .Take(2)
             .ToArray();
         if (matches.Length != 1 || !Guid.TryParse(matches[0].Id, out var guid))

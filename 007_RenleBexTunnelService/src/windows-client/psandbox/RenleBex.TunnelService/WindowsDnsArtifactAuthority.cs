@@ -36,7 +36,7 @@ public sealed class WindowsDnsArtifactAuthority : IDnsArtifactAuthority
         guid = string.Empty;
         if (!AdapterExists(luid, out var index)) return false;
         var matches = NetworkInterface.GetAllNetworkInterfaces()
-            .Where(item => item.GetIPProperties().GetIPv4Properties()?.Index == index || item.GetIPProperties().GetIPv6Properties()?.Index == index)
+            .Where(item => (item.Supports(NetworkInterfaceComponent.IPv4) && item.GetIPProperties().GetIPv4Properties()?.Index == index) || (item.Supports(NetworkInterfaceComponent.IPv6) && item.GetIPProperties().GetIPv6Properties()?.Index == index))
             .Take(2).ToArray();
         if (matches.Length != 1 || !Guid.TryParse(matches[0].Id, out var value)) return false;
         guid = value.ToString("B"); return true;

@@ -212,7 +212,7 @@ internal sealed class WindowsIpHelperRoutePolicyNative : IWindowsRoutePolicyNati
         if (nonVpnLuids.Count == 0) return false;
         foreach (var item in NetworkInterface.GetAllNetworkInterfaces())
         {
-            var index = item.GetIPProperties().GetIPv6Properties()?.Index;
+            var index = item.Supports(NetworkInterfaceComponent.IPv6) ? item.GetIPProperties().GetIPv6Properties()?.Index : null;
             if (index is not { } value || IpHelperNative.ConvertInterfaceIndexToLuid(checked((uint)value), out var luid) != 0 || !nonVpnLuids.Contains(luid)) continue;
             if (item.GetIPProperties().UnicastAddresses.Any(candidate => candidate.Address.AddressFamily == AddressFamily.InterNetworkV6 && !candidate.Address.IsIPv6LinkLocal && !candidate.Address.IsIPv6Multicast && !candidate.Address.IsIPv6SiteLocal && !candidate.Address.Equals(IPAddress.IPv6Loopback))) return true;
         }
