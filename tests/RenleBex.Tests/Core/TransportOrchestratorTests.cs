@@ -46,8 +46,9 @@ public sealed class TransportOrchestratorTests
         var (slow, _) = await Run(new CoreFakeEngine("awg", TransportKind.AmneziaWg) { MeasureHangs = true });
         Assert.Equal(("reality", TransportFailure.DnsFailure), (slow.SelectedTransportId, slow.Attempts[0].Measurements[0].Failure));
 
-        var (connectFails, _) = await Run(new CoreFakeEngine("awg", TransportKind.AmneziaWg) { ConnectFails = true });
-        Assert.Equal(("reality", TransportFailure.Unknown), (connectFails.SelectedTransportId, connectFails.Attempts[0].Measurements[^1].Failure));
+        var refused = new CoreFakeEngine("awg", TransportKind.AmneziaWg) { ConnectFails = true };
+        var (connectFails, _) = await Run(refused);
+        Assert.Equal(("reality", TransportFailure.Unknown, 1), (connectFails.SelectedTransportId, connectFails.Attempts[0].Measurements[^1].Failure, refused.Stops));
 
         var (security, unused) = await Run(new CoreFakeEngine("awg", TransportKind.AmneziaWg) { FailAt = (TransportStage.PeerAuthenticated, TransportFailure.AuthenticationRejected) });
         Assert.Equal((TransportDecisionState.BlockedSecurity, null, 0), (security.State, security.SelectedTransportId, unused.Measures));
@@ -87,20 +88,27 @@ public sealed class TransportOrchestratorTests
     }
 
     [Fact]
-    public async Task Rejected_post_connect_validation_leaves_cleanup_that_stops_the_engine_before_the_next_connect()
+    public async Task Rejected_post_connect_validation_stops_the_engine_or_leaves_it_to_disconnect()
     {
         var awg = new CoreFakeEngine("awg", TransportKind.AmneziaWg);
         var validationFails = true;
-        var orchestrator = new FailClosedTransportOrchestrator([awg], afterConnectedValidationBeforeCommit: () =>
+        var orchestrator = new FailClosedTransportOrchestrator([awg], cleanupTimeout: TimeSpan.FromMilliseconds(100), afterConnectedValidationBeforeCommit: () =>
             validationFails ? Task.FromException(new InvalidOperationException("egress mismatch")) : Task.CompletedTask);
 
         var blocked = await orchestrator.ConnectAsync(Profile, CancellationToken.None);
-        Assert.Equal(TransportDecisionState.BlockedUnknown, blocked.State);
-        Assert.True(orchestrator.CleanupRequired);
+        Assert.Equal((TransportDecisionState.BlockedNetwork, 1, false), (blocked.State, awg.Stops, orchestrator.CleanupRequired));
+
+        // An unproven stop keeps the engine owned, so the disconnect stops it.
+        awg.StopFails = true;
+        blocked = await orchestrator.ConnectAsync(Profile, CancellationToken.None);
+        Assert.Equal((TransportDecisionState.BlockedUnknown, true), (blocked.State, orchestrator.CleanupRequired));
+        awg.StopFails = false;
+        await orchestrator.DisconnectAsync(CancellationToken.None);
+        Assert.Equal((3, false), (awg.Stops, orchestrator.CleanupRequired));
 
         validationFails = false;
         var connected = await orchestrator.ConnectAsync(Profile, CancellationToken.None);
-        Assert.Equal((TransportDecisionState.Connected, 1), (connected.State, awg.Stops));
+        Assert.Equal((TransportDecisionState.Connected, 3), (connected.State, awg.Stops));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => orchestrator.ConnectAsync(Profile, new CancellationToken(true)));
     }
 }

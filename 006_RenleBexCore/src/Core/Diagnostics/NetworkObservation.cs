@@ -17,9 +17,9 @@ public sealed record NetworkObservation(
     ObservationConfidence Confidence,
     string? UnavailableReason)
 {
-    private static readonly Regex StableMetric = new("^[a-z0-9][a-z0-9-]{0,63}$", RegexOptions.CultureInvariant);
-    private static readonly Regex StableTargetId = new("^[a-z0-9][a-z0-9-]{0,63}$", RegexOptions.CultureInvariant);
-    private static readonly Regex StableReason = new("^[a-z0-9][a-z0-9-]{0,63}$", RegexOptions.CultureInvariant);
+    private static readonly Regex StableMetric = new(@"^[a-z0-9][a-z0-9-]{0,63}\z", RegexOptions.CultureInvariant);
+    private static readonly Regex StableTargetId = new(@"^[a-z0-9][a-z0-9-]{0,63}\z", RegexOptions.CultureInvariant);
+    private static readonly Regex StableReason = new(@"^[a-z0-9][a-z0-9-]{0,63}\z", RegexOptions.CultureInvariant);
     private static readonly HashSet<string> Units = new(StringComparer.Ordinal) { "ms", "percent", "bytes", "seconds", "count" };
 
     public void Validate(DateTimeOffset now)

@@ -267,8 +267,8 @@ public sealed partial class FailClosedTransportOrchestrator
                 {
                 try
                 {
-                    await afterConnectedValidationBeforeCommit().ConfigureAwait(false);
                     ownedEngine = engine;
+                    await afterConnectedValidationBeforeCommit().ConfigureAwait(false);
                     lock (publicationLock)
                     {
                         if (!ReferenceEquals(activeConnectCancellation, connectCancellation) || disconnectGeneration != generation)
@@ -302,7 +302,7 @@ public sealed partial class FailClosedTransportOrchestrator
                     }
                 }
                 }
-                if (CleanupRequired || (ownedEngine is not null && !await StopBoundedAsync(ownedEngine).ConfigureAwait(false)))
+                if (CleanupRequired || !await StopBoundedAsync(ownedEngine ?? engine).ConfigureAwait(false))
                 {
                     CleanupRequired = true;
                     attempts.Add(new TransportAttempt(engine.TransportId, measurements.ToImmutableArray()));

@@ -36,10 +36,12 @@ public static class GamingMeasurementAssembler
                 throw new InvalidDataException("Gaming measurement is missing the candidate static rank.");
             }
 
-            var evidence = snapshot.Observations
+            var targetEvidence = snapshot.Observations
                 .Where(value => string.Equals(value.TargetId, target.Id, StringComparison.Ordinal))
+                .ToArray();
+            var evidence = targetEvidence.DistinctBy(value => value.Metric, StringComparer.Ordinal)
                 .ToDictionary(value => value.Metric, StringComparer.Ordinal);
-            if (evidence.Count != Metrics.Length || Metrics.Any(metric => !evidence.ContainsKey(metric)))
+            if (targetEvidence.Length != Metrics.Length || Metrics.Any(metric => !evidence.ContainsKey(metric)))
             {
                 throw new InvalidDataException("Gaming measurement evidence is incomplete or duplicated.");
             }

@@ -50,7 +50,7 @@ public sealed class GamingNodeScorer : IGamingNodeScorer
             .ThenBy(value => value.ServerId, StringComparer.Ordinal)
             .ToArray();
         var winner = ordered[0];
-        var reason = DetermineReason(winner, ordered.Skip(1));
+        var reason = DetermineReason(winner, ordered.Skip(1).Take(1));
         return new GamingNodeSelectionDecision(
             winner.ServerId,
             reason,
