@@ -23,7 +23,7 @@ public sealed class HomeViewModel : INotifyPropertyChanged, IDisposable
 
     public string RouteQuality => State.Metrics.RouteQualityPercent is { } quality ? $"{quality}%" : "—";
 
-    public string SessionTime => State.Metrics.SessionTime.ToString(@"hh\:mm\:ss");
+    public string SessionTime => $@"{(int)State.Metrics.SessionTime.TotalHours:00}:{State.Metrics.SessionTime:mm\:ss}";
 
     public string Downloaded => FormatBytes(State.Metrics.DownloadedBytes);
 

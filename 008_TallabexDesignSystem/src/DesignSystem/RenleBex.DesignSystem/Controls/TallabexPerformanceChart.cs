@@ -76,7 +76,8 @@ public sealed class TallabexPerformanceChart : Canvas
         }
 
         var min = points.Min();
-        var range = Math.Max(points.Max() - min, 1);
+        var max = points.Max();
+        var range = max > min ? max - min : 1;
         var line = new Polyline { Stroke = Application.Current?.Resources["TallabexPrimary2Brush"] as Brush, StrokeThickness = 2 };
         for (var index = 0; index < points.Count; index++)
         {
