@@ -163,15 +163,15 @@ public static class RuntimeStateFileSecurity
         var full = Path.GetFullPath(path);
         if (OperatingSystem.IsWindows())
         {
-            var file = new FileInfo(full);
             var security = new FileSecurity();
             ApplyProtectedRules(security, InheritanceFlags.None);
-            file.SetAccessControl(security);
-            Verify(file.GetAccessControl());
-            return;
+            new FileInfo(full).SetAccessControl(security);
         }
-        File.SetUnixFileMode(full, OwnerFile);
-        if (File.GetUnixFileMode(full) != OwnerFile) throw new UnauthorizedAccessException("Runtime state file is not owner-only.");
+        else
+        {
+            File.SetUnixFileMode(full, OwnerFile);
+        }
+        VerifySecureFile(full);
     }
 
     /// <summary>Rejects an existing file that is not already secured as <see cref="EnsureSecureFile"/> leaves it.</summary>
