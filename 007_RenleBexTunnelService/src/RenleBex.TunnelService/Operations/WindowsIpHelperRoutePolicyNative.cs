@@ -195,9 +195,9 @@ internal sealed class WindowsIpHelperRoutePolicyNative : IWindowsRoutePolicyNati
 
     private static ulong EffectiveMetric(MIB_IPFORWARD_ROW2 route)
     {
-        var modeled = new MIB_IPINTERFACE_ROW { Family = route.DestinationPrefix.Prefix.Family, InterfaceLuid = route.InterfaceLuid, InterfaceIndex = route.InterfaceIndex };
-        if (IpHelperNative.GetIpInterfaceEntry(ref modeled) != 0) return ulong.MaxValue;
-        return (ulong)route.Metric + modeled.Metric;
+        var interfaceRow = new MIB_IPINTERFACE_ROW { Family = route.DestinationPrefix.Prefix.Family, InterfaceLuid = route.InterfaceLuid, InterfaceIndex = route.InterfaceIndex };
+        if (IpHelperNative.GetIpInterfaceEntry(ref interfaceRow) != 0) return ulong.MaxValue;
+        return (ulong)route.Metric + interfaceRow.Metric;
     }
 
     private static bool HasVpnIpv6Coverage(ulong luid)

@@ -49,7 +49,7 @@ public sealed class WindowsRouteKillSwitchAuthority : IRouteArtifactAuthority
             value => string.Equals(value, "0.0.0.0/0", StringComparison.OrdinalIgnoreCase)) == 1;
         var splitDefault = payload.AllowedIps.Any(
             value => string.Equals(value, "::/0", StringComparison.OrdinalIgnoreCase));
-        var price = NetworkInterface.GetAllNetworkInterfaces()
+        var directIpv6 = NetworkInterface.GetAllNetworkInterfaces()
             .Any(adapter => adapter.OperationalStatus == OperationalStatus.Up
                 && adapter.GetIPProperties().GatewayAddresses.Any(gateway =>
                     gateway.Address.AddressFamily == AddressFamily.InterNetworkV6
@@ -58,7 +58,7 @@ public sealed class WindowsRouteKillSwitchAuthority : IRouteArtifactAuthority
                     address.Address.AddressFamily == AddressFamily.InterNetworkV6
                     && !address.Address.IsIPv6LinkLocal
                     && !address.Address.IsIPv6Multicast));
-        var protectedReceipt = blackhole && (!price || splitDefault)
+        var protectedReceipt = blackhole && (!directIpv6 || splitDefault)
             ? new RoutePolicyReceipt(
                 payload.EndpointHost,
                 EndpointException: true,
