@@ -28,11 +28,11 @@ internal sealed class WindowsIpHelperRoutePolicyNative : IWindowsRoutePolicyNati
         if (!OperatingSystem.IsWindows() || adapterLuid == 0 || !TryInterfaceIndex(adapterLuid, out var index)) { LastFailure = "InterfaceIdentity"; return null; }
         if (!allowedIps.Any(value => string.Equals(value, "0.0.0.0/0", StringComparison.OrdinalIgnoreCase))) { LastFailure = "AllowedIps"; return null; }
 
-        if (!EnsureDefaultRoute(2, IPAddress.Any, adapterLuid, index, out var ipv4Result)) { LastFailure = $"Ipv4RouteCreate-{ipv4Result}"; return null; }
-        if (!Inventory(2).Any(row => row.InterfaceLuid == adapterLuid && PrefixEquals(row, IPAddress.Any, 0))) { LastFailure = "Ipv4Default"; return null; }
+        if (!EnsureDefaultRoute((ushort)AddressFamily.InterNetwork, IPAddress.Any, adapterLuid, index, out var ipv4Result)) { LastFailure = $"Ipv4RouteCreate-{ipv4Result}"; return null; }
+        if (!Inventory((ushort)AddressFamily.InterNetwork).Any(row => row.InterfaceLuid == adapterLuid && PrefixEquals(row, IPAddress.Any, 0))) { LastFailure = "Ipv4Default"; return null; }
 
         var wantsIpv6Default = allowedIps.Any(IsIpv6Default);
-        if (wantsIpv6Default && !EnsureDefaultRoute(23, IPAddress.IPv6Any, adapterLuid, index, out var ipv6Result))
+        if (wantsIpv6Default && !EnsureDefaultRoute((ushort)AddressFamily.InterNetworkV6, IPAddress.IPv6Any, adapterLuid, index, out var ipv6Result))
         {
             LastFailure = $"Ipv6RouteCreate-{ipv6Result}";
             return null;
@@ -48,13 +48,13 @@ internal sealed class WindowsIpHelperRoutePolicyNative : IWindowsRoutePolicyNati
 
     public bool VerifyFailClosed(RoutePolicyReceipt receipt, ulong adapterLuid) =>
         OperatingSystem.IsWindows() && adapterLuid != 0 && receipt.VpnLuid == adapterLuid && receipt.VpnRoutes && receipt.EndpointException && receipt.BlackholeSplitDefault &&
-        Inventory(2).Any(row => row.InterfaceLuid == adapterLuid && PrefixEquals(row, IPAddress.Any, 0));
+        Inventory((ushort)AddressFamily.InterNetwork).Any(row => row.InterfaceLuid == adapterLuid && PrefixEquals(row, IPAddress.Any, 0));
 
     public void RemoveExact(RoutePolicyReceipt receipt, ulong? adapterLuid)
     {
         if (((receipt.VpnLuid is { } owned) ? owned : adapterLuid) is not { } exact || exact is 0) return;
-        DeleteRows(InventoryOwned(2).Where(row => row.InterfaceLuid == exact && PrefixEquals(row, IPAddress.Any, 0)));
-        DeleteRows(InventoryOwned(23).Where(row => row.InterfaceLuid == exact && PrefixEquals(row, IPAddress.IPv6Any, 0)));
+        DeleteRows(InventoryOwned((ushort)AddressFamily.InterNetwork).Where(row => row.InterfaceLuid == exact && PrefixEquals(row, IPAddress.Any, 0)));
+        DeleteRows(InventoryOwned((ushort)AddressFamily.InterNetworkV6).Where(row => row.InterfaceLuid == exact && PrefixEquals(row, IPAddress.IPv6Any, 0)));
     }
 
     public bool AnyExactPresent(RoutePolicyReceipt receipt)
@@ -67,7 +67,7 @@ internal sealed class WindowsIpHelperRoutePolicyNative : IWindowsRoutePolicyNati
     internal static string RunNativeInventoryProbe()
     {
         if (!OperatingSystem.IsWindows()) return "not-windows";
-        var routes = Inventory(0);
+        var routes = Inventory((ushort)AddressFamily.Unspecified);
         if (routes.Count == 0) return "route inventory was empty";
         if (!TryGetLoopback(out var luid, out var index)) return "a unique loopback adapter was not found";
         if (luid is 0 || index is 0) return "loopback LUID/index was zero";
@@ -136,12 +136,12 @@ internal sealed class WindowsIpHelperRoutePolicyNative : IWindowsRoutePolicyNati
         return row;
     }
 
-    private static SOCKADDR_INET AnySockaddr(ushort family) => Sockaddr(family == 2 ? IPAddress.Any : IPAddress.IPv6Any);
+    private static SOCKADDR_INET AnySockaddr(ushort family) => Sockaddr(family == (ushort)AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any);
 
     private static SOCKADDR_INET Sockaddr(IPAddress address)
     {
         var bytes = address.GetAddressBytes();
-        var value = new SOCKADDR_INET { Family = address.AddressFamily == AddressFamily.InterNetwork ? (ushort)2 : (ushort)23 };
+        var value = new SOCKADDR_INET { Family = address.AddressFamily == AddressFamily.InterNetwork ? (ushort)AddressFamily.InterNetwork : (ushort)AddressFamily.InterNetworkV6 };
         if (bytes.Length == 4) value.Ipv4Address = BitConverter.ToUInt32(bytes);
         else { value.Ipv6Part0 = BitConverter.ToUInt64(bytes, 0); value.Ipv6Part1 = BitConverter.ToUInt64(bytes, 8); value.ScopeId = checked((uint)address.ScopeId); }
         return value;
@@ -170,7 +170,7 @@ internal sealed class WindowsIpHelperRoutePolicyNative : IWindowsRoutePolicyNati
     private static bool IsOwnedMarker(MIB_IPFORWARD_ROW2 row) => row.Metric == ReservedMetric && row.Protocol == ProtocolNetMgmt;
 
     private static bool IsIpv4BaseMarker(MIB_IPFORWARD_ROW2 row) =>
-        row.DestinationPrefix.Prefix.Family == (ushort)2 && row.DestinationPrefix.PrefixLength is 32 or 1;
+        row.DestinationPrefix.Prefix.Family == (ushort)AddressFamily.InterNetwork && row.DestinationPrefix.PrefixLength is 32 or 1;
 
     private static bool IsUnambiguousExpectedSet(IReadOnlyCollection<MIB_IPFORWARD_ROW2> actual, IReadOnlyCollection<MIB_IPFORWARD_ROW2> expected) =>
         actual.Count == expected.Count && expected.All(wanted => actual.Count(row => ExactRouteEquals(row, wanted)) == 1);
@@ -181,14 +181,14 @@ internal sealed class WindowsIpHelperRoutePolicyNative : IWindowsRoutePolicyNati
         SockaddrEquals(left.NextHop, right.NextHop) && IsOwnedMarker(left);
 
     private static bool SockaddrEquals(SOCKADDR_INET left, SOCKADDR_INET right) =>
-        left.Family == right.Family && (left.Family == (ushort)2 ? left.Ipv4Address == right.Ipv4Address :
+        left.Family == right.Family && (left.Family == (ushort)AddressFamily.InterNetwork ? left.Ipv4Address == right.Ipv4Address :
             left.Ipv6Part0 == right.Ipv6Part0 && left.Ipv6Part1 == right.Ipv6Part1 && left.ScopeId == right.ScopeId);
 
     private static bool PrefixEquals(MIB_IPFORWARD_ROW2 row, IPAddress address, byte length) => row.DestinationPrefix.PrefixLength == length && Address(row.DestinationPrefix.Prefix).Equals(address);
 
     private static IPAddress Address(SOCKADDR_INET address)
     {
-        if (address.Family == (ushort)2) return new IPAddress(BitConverter.GetBytes(address.Ipv4Address));
+        if (address.Family == (ushort)AddressFamily.InterNetwork) return new IPAddress(BitConverter.GetBytes(address.Ipv4Address));
         var bytes = new byte[16]; BitConverter.GetBytes(address.Ipv6Part0).CopyTo(bytes, 0); BitConverter.GetBytes(address.Ipv6Part1).CopyTo(bytes, 8);
         return new IPAddress(bytes, address.ScopeId);
     }
@@ -202,13 +202,13 @@ internal sealed class WindowsIpHelperRoutePolicyNative : IWindowsRoutePolicyNati
 
     private static bool HasVpnIpv6Coverage(ulong luid)
     {
-        var v6 = Inventory(23).Where(row => row.InterfaceLuid == luid).ToArray();
+        var v6 = Inventory((ushort)AddressFamily.InterNetworkV6).Where(row => row.InterfaceLuid == luid).ToArray();
         return v6.Any(row => PrefixEquals(row, IPAddress.IPv6Any, 0)) || (v6.Any(row => PrefixEquals(row, IPAddress.IPv6Any, 1)) && v6.Any(row => PrefixEquals(row, IPAddress.Parse("8000::"), 1)));
     }
 
     private static bool HasDirectGlobalIpv6AndDefault(ulong vpnLuid)
     {
-        var nonVpnLuids = Inventory(23).Where(row => row.InterfaceLuid != vpnLuid && PrefixEquals(row, IPAddress.IPv6Any, 0)).Select(row => row.InterfaceLuid).ToHashSet();
+        var nonVpnLuids = Inventory((ushort)AddressFamily.InterNetworkV6).Where(row => row.InterfaceLuid != vpnLuid && PrefixEquals(row, IPAddress.IPv6Any, 0)).Select(row => row.InterfaceLuid).ToHashSet();
         if (nonVpnLuids.Count == 0) return false;
         foreach (var item in NetworkInterface.GetAllNetworkInterfaces())
         {

@@ -1,4 +1,5 @@
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
 namespace RenleBex.TunnelService.Operations;
@@ -36,7 +37,7 @@ internal sealed class WindowsRealityNetworkNative : IWindowsRealityNetworkNative
 
     public IReadOnlyList<RealityRouteSnapshot> InventoryRoutes()
     {
-        if (!OperatingSystem.IsWindows() || IpHelperNative.GetIpForwardTable2(0, out var table) != 0 || table == IntPtr.Zero)
+        if (!OperatingSystem.IsWindows() || IpHelperNative.GetIpForwardTable2((ushort)AddressFamily.Unspecified, out var table) != 0 || table == IntPtr.Zero)
         {
             return [];
         }
@@ -55,11 +56,11 @@ internal sealed class WindowsRealityNetworkNative : IWindowsRealityNetworkNative
             {
                 var row = Marshal.PtrToStructure<MIB_IPFORWARD_ROW2>(table + TableRowOffset + (index * sizeOfRow));
                 var family = row.DestinationPrefix.Prefix.Family;
-                if (family is 2 or 23)
+                if (family is (ushort)AddressFamily.InterNetwork or (ushort)AddressFamily.InterNetworkV6)
                 {
                     result.Add(new RealityRouteSnapshot(
                         row.InterfaceLuid,
-                        family == 23,
+                        family == (ushort)AddressFamily.InterNetworkV6,
                         row.DestinationPrefix.PrefixLength));
                 }
             }
