@@ -87,8 +87,8 @@ internal sealed class WindowsRealityNetworkNative : IWindowsRealityNetworkNative
         }
 
         var matches = NetworkInterface.GetAllNetworkInterfaces()
-            .Where(value => (value.Supports(NetworkInterfaceComponent.IPv4) && (uint?)value.GetIPProperties().GetIPv4Properties()?.Index == interfaceIndex) ||
-                (value.Supports(NetworkInterfaceComponent.IPv6) && (uint?)value.GetIPProperties().GetIPv6Properties()?.Index == interfaceIndex))
+            .Where(value => (value.Supports(NetworkInterfaceComponent.IPv4) && value.GetIPProperties().GetIPv4Properties()?.Index == interfaceIndex) ||
+                (value.Supports(NetworkInterfaceComponent.IPv6) && value.GetIPProperties().GetIPv6Properties()?.Index == interfaceIndex))
             .Take(2)
             .ToArray();
         if (matches.Length != 1 || !Guid.TryParse(matches[0].Id, out var guid))
