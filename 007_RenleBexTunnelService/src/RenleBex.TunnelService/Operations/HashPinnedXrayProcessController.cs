@@ -47,8 +47,7 @@ public sealed class HashPinnedXrayProcessController : IRealityXrayController
         RenleBex.TunnelService.Coordination.RuntimeStateFileSecurity.ValidateExistingComponents(runtime);
         RenleBex.TunnelService.Coordination.RuntimeStateFileSecurity.EnsureSecureDirectory(runtime);
         string configPath = Path.Combine(runtime, $"xray-{Guid.NewGuid():N}.json");
-        string json = XrayRealityConfiguration.CreateWindows(profile);
-        byte[] configBytes = System.Text.Encoding.UTF8.GetBytes(json);
+        byte[] configBytes = System.Text.Encoding.UTF8.GetBytes(XrayRealityConfiguration.CreateWindows(profile));
         await using (var stream = new FileStream(configPath, FileMode.CreateNew, FileAccess.Write, FileShare.None,
             bufferSize: 4096, FileOptions.WriteThrough | FileOptions.Asynchronous))
         {

@@ -96,12 +96,9 @@ public sealed class WindowsPersistentRealityWfpNative : IWindowsRealityWfpNative
 
     private static RealityWfpLeaseObservation Inspect(HFWPENG engine, string leaseId)
     {
-        var endpointKey = RoleKey(leaseId, "endpoint-v4");
-        var blockV4Key = RoleKey(leaseId, "block-v4");
-        var blockV6Key = RoleKey(leaseId, "block-v6");
-        var bootstrap = GetFilter(engine, endpointKey, FWPM_LAYER_ALE_AUTH_CONNECT_V4, FWP_ACTION_TYPE.FWP_ACTION_PERMIT, 4)
-            & GetFilter(engine, blockV4Key, FWPM_LAYER_ALE_AUTH_CONNECT_V4, FWP_ACTION_TYPE.FWP_ACTION_BLOCK, 0)
-            & GetFilter(engine, blockV6Key, FWPM_LAYER_ALE_AUTH_CONNECT_V6, FWP_ACTION_TYPE.FWP_ACTION_BLOCK, 0);
+        var bootstrap = GetFilter(engine, RoleKey(leaseId, "endpoint-v4"), FWPM_LAYER_ALE_AUTH_CONNECT_V4, FWP_ACTION_TYPE.FWP_ACTION_PERMIT, 4)
+            & GetFilter(engine, RoleKey(leaseId, "block-v4"), FWPM_LAYER_ALE_AUTH_CONNECT_V4, FWP_ACTION_TYPE.FWP_ACTION_BLOCK, 0)
+            & GetFilter(engine, RoleKey(leaseId, "block-v6"), FWPM_LAYER_ALE_AUTH_CONNECT_V6, FWP_ACTION_TYPE.FWP_ACTION_BLOCK, 0);
         var tunV4 = GetTunnelFilter(engine, RoleKey(leaseId, "tun-v4"), FWPM_LAYER_ALE_AUTH_CONNECT_V4);
         var tunV6 = GetTunnelFilter(engine, RoleKey(leaseId, "tun-v6"), FWPM_LAYER_ALE_AUTH_CONNECT_V6);
         var tun = tunV4 is { } v4 && v4 != 0 && v4 == tunV6;

@@ -102,8 +102,7 @@ public sealed class WindowsRealityNativeAuthority : IRealityNativeAuthority
             // Extend the existing WFP lease with the exact TUN LUID.
             stage = "WfpTunnelBinding";
             await wfp.BindTunnelAsync(leaseId, observed.AdapterLuid.Value, token).ConfigureAwait(false);
-            var boundObservation = await wfp.InspectAsync(leaseId, token).ConfigureAwait(false);
-            if (!boundObservation.IsRunning(observed.AdapterLuid.Value))
+            if (!(await wfp.InspectAsync(leaseId, token).ConfigureAwait(false)).IsRunning(observed.AdapterLuid.Value))
                 throw new InvalidOperationException("REALITY WFP tunnel binding was not confirmed.");
             return started with
             {

@@ -25,8 +25,7 @@ internal sealed class WindowsRealityNetworkNative : IWindowsRealityNetworkNative
                 continue;
             }
 
-            var conversion = IpHelperNative.ConvertInterfaceIndexToLuid(checked((uint)interfaceIndex.Value), out var luid);
-            if (conversion == 0 && luid != 0)
+            if (IpHelperNative.ConvertInterfaceIndexToLuid(checked((uint)interfaceIndex.Value), out var luid) == 0 && luid != 0)
             {
                 result.Add(new RealityAdapterSnapshot(adapter.Name, luid));
             }

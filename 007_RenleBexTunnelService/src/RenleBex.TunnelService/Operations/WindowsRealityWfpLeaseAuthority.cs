@@ -61,8 +61,7 @@ public sealed class WindowsRealityWfpLeaseAuthority : IRealityWfpLeaseAuthority
 
         // Confirm the bootstrap filters are actually in place before we let
         // the caller start Xray.
-        var observation = native.InspectExactLease(leaseId);
-        if (!observation.IsBootstrapOnly)
+        if (!native.InspectExactLease(leaseId).IsBootstrapOnly)
             throw new InvalidOperationException("REALITY WFP bootstrap lease was not confirmed.");
         return Task.CompletedTask;
     }
@@ -80,8 +79,7 @@ public sealed class WindowsRealityWfpLeaseAuthority : IRealityWfpLeaseAuthority
         // LUID. Bootstrap filters stay intact until release.
         native.BindExactTunnel(leaseId, adapterLuid);
 
-        var observation = native.InspectExactLease(leaseId);
-        if (!observation.IsRunning(adapterLuid))
+        if (!native.InspectExactLease(leaseId).IsRunning(adapterLuid))
             throw new InvalidOperationException("REALITY WFP tunnel binding was not confirmed.");
         return Task.CompletedTask;
     }
