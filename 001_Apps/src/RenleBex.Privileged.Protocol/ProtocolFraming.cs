@@ -6,22 +6,22 @@ namespace RenleBex.Privileged.Protocol;
 public static class ProtocolFraming
 {
     public static ValueTask<byte[]> ReadRequestFrameAsync(Stream stream, CancellationToken cancellationToken)
-        => ReadFrameAsync(stream, 16384, cancellationToken);
+        => ReadFrameAsync(stream, ProtocolCodec.RequestMaxBytes, cancellationToken);
 
     public static ValueTask<byte[]> ReadResponseFrameAsync(Stream stream, CancellationToken cancellationToken)
-        => ReadFrameAsync(stream, 8192, cancellationToken);
+        => ReadFrameAsync(stream, ProtocolCodec.ResponseMaxBytes, cancellationToken);
 
     public static ValueTask WriteRequestFrameAsync(
         Stream stream,
         ReadOnlyMemory<byte> payload,
         CancellationToken cancellationToken)
-        => WriteFrameAsync(stream, payload, 16384, cancellationToken);
+        => WriteFrameAsync(stream, payload, ProtocolCodec.RequestMaxBytes, cancellationToken);
 
     public static ValueTask WriteResponseFrameAsync(
         Stream stream,
         ReadOnlyMemory<byte> payload,
         CancellationToken cancellationToken)
-        => WriteFrameAsync(stream, payload, 8192, cancellationToken);
+        => WriteFrameAsync(stream, payload, ProtocolCodec.ResponseMaxBytes, cancellationToken);
 
     private static async ValueTask<byte[]> ReadFrameAsync(
         Stream stream,

@@ -10,7 +10,7 @@ public static class ProtocolValidators
 
     public static void Validate(PrivilegedRequest request)
     {
-        if (request.Version != 1)
+        if (request.Version != ProtocolCodec.Version)
         {
             throw new ProtocolException("Unsupported protocol version.");
         }
