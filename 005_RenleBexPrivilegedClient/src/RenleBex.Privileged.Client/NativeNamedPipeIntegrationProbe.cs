@@ -13,10 +13,9 @@ public static class NativeNamedPipeIntegrationProbe
         ArgumentNullException.ThrowIfNull(native);
         uint milliseconds = checked((uint)Math.Clamp(Math.Ceiling(timeout.TotalMilliseconds), 1, uint.MaxValue - 1));
         if (!native.WaitNamedPipe(pipeName, milliseconds, out int error)) throw new Win32Exception(error);
-        const uint desired = 0x0010019Bu;
-        using SafeFileHandle handle = native.CreateFile(pipeName, desired, 0x40000000, out error);
+        using SafeFileHandle handle = native.CreateFile(pipeName, WindowsNamedPipeConnector.ClientDesiredAccess, WindowsNamedPipeConnector.AsynchronousFlag, out error);
         if (handle.IsInvalid) throw new Win32Exception(error);
         if (!native.GetServerProcessId(handle, out uint processId, out error) || processId == 0) throw new Win32Exception(error);
-        return new(desired, processId);
+        return new(WindowsNamedPipeConnector.ClientDesiredAccess, processId);
     }
 }
