@@ -22,9 +22,9 @@ public sealed class ServerTrustVerifier:IServerTrustVerifier
             var expectedPath=CanonicalServicePath();
             if(serverProcessId==0||process.ProcessId!=serverProcessId||registration.ProcessId!=serverProcessId)
                 throw new ServiceTrustException(ClientFailure.TrustUnresolved,"ProcessIdentity");
-            if(!Fixed(registration.ProcessCreationIdentity,process.CreationIdentity))
+            if(!OrdinalEquals(registration.ProcessCreationIdentity,process.CreationIdentity))
                 throw new ServiceTrustException(ClientFailure.TrustUnresolved,"CreationIdentity");
-            if(!Fixed(registration.Account,ServiceAccount))
+            if(!OrdinalEquals(registration.Account,ServiceAccount))
                 throw new ServiceTrustException(ClientFailure.TrustUnresolved,"ServiceAccount");
             if(!PathEquals(process.ImagePath,expectedPath)||!PathEquals(registration.ExecutablePath,expectedPath)||!PathEquals(policy.ExecutablePath,expectedPath))
                 throw new ServiceTrustException(ClientFailure.TrustUnresolved,"ExecutablePath");
@@ -36,7 +36,7 @@ public sealed class ServerTrustVerifier:IServerTrustVerifier
             if(!artifact.HashValid)throw new ServiceTrustException(ClientFailure.TrustUnresolved,"ArtifactHash");
             if(!artifact.SignerValid)throw new ServiceTrustException(ClientFailure.TrustUnresolved,"ArtifactSigner");
             if(!artifact.FileIdentityValid)throw new ServiceTrustException(ClientFailure.TrustUnresolved,"FileIdentity");
-            if(!Fixed(processes.GetCreationIdentity(serverProcessId),process.CreationIdentity))
+            if(!OrdinalEquals(processes.GetCreationIdentity(serverProcessId),process.CreationIdentity))
                 throw new ServiceTrustException(ClientFailure.TrustUnresolved,"CreationIdentityChanged");
             var lease=new Lease(process,manifest);
             process=null;manifest=null;
@@ -55,7 +55,7 @@ public sealed class ServerTrustVerifier:IServerTrustVerifier
     public static string CanonicalServicePath()=>Path.GetFullPath(Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"RenleBex","RenleBex.TunnelService.exe"));
     private static bool PathEquals(string left,string right)=>string.Equals(Path.GetFullPath(left),Path.GetFullPath(right),StringComparison.OrdinalIgnoreCase);
-    private static bool Fixed(string left,string right)=>string.Equals(left,right,StringComparison.Ordinal);
+    private static bool OrdinalEquals(string left,string right)=>string.Equals(left,right,StringComparison.Ordinal);
     private static bool IsSha256(string value)=>value.Length==64&&value.All(Uri.IsHexDigit);
     private static bool IsThumbprint(string value)=>value=="QA-ONLY-UNSIGNED"||((value.Length==40||value.Length==64)&&value.All(Uri.IsHexDigit));
     private sealed class Lease(IRetainedServerProcess process,IRetainedPolicyManifest manifest):IVerifiedServerLease
