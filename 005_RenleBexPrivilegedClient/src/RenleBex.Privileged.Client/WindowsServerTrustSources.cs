@@ -18,7 +18,7 @@ namespace RenleBex.Privileged.Client;
 [SupportedOSPlatform("windows")]
 public sealed class WindowsServiceRegistrationSource : IServiceRegistrationSource
 {
-    const uint AccessControl = 1, Query = 0x0004, QueryConfig = 0x0001; const uint Info = 0;
+    const uint ManagerConnect = 1, QueryStatus = 0x0004, QueryConfig = 0x0001; const uint Info = 0;
     private readonly record struct StatusModel(uint ProcessId);
     private readonly record struct ConfigModel(string Path, string Account);
     [StructLayout(LayoutKind.Sequential)] private struct ServiceStatusProcess { public uint ServiceType, CurrentState, Controls, Win32Exit, ServiceExit, Checkpoint, WaitHint, ProcessId, Flags; }
@@ -32,8 +32,8 @@ public sealed class WindowsServiceRegistrationSource : IServiceRegistrationSourc
 
     public ServiceRegistration Read(string serviceName)
     {
-        using var scm = OpenSCManagerW(null, null, AccessControl); if (scm.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
-        using var service = OpenServiceW(scm, serviceName, Query | QueryConfig); if (service.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
+        using var scm = OpenSCManagerW(null, null, ManagerConnect); if (scm.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
+        using var service = OpenServiceW(scm, serviceName, QueryStatus | QueryConfig); if (service.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error());
         var status = Status(service); var config = Config(service);
         using var retained = new WindowsServerProcessSource().Retain(status.ProcessId);
         return new ServiceRegistration(status.ProcessId, retained.CreationIdentity, config.Account, NormalizeCommand(config.Path));
