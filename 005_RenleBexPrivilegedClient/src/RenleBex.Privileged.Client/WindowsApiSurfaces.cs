@@ -37,7 +37,7 @@ public sealed class WindowsNamedPipeConnector:IPipeTransport
         private readonly INativeNamedPipeApi native;
         public Connection(Microsoft.Win32.SafeHandles.SafeFileHandle handle,INativeNamedPipeApi native){this.native=native;Stream=new FileStream(handle,FileAccess.ReadWrite,1,true);}
         public Stream Stream{get;}
-        public uint GetServerProcessId(){var stream=(FileStream)Stream;uint pid;int error;if(!native.GetServerProcessId(stream.SafeFileHandle,out pid,out error)||pid==0)throw new Win32Exception(error,"PipeServerIdentityUnavailable");return pid;}
+        public uint GetServerProcessId(){uint pid;int error;if(!native.GetServerProcessId(((FileStream)Stream).SafeFileHandle,out pid,out error)||pid==0)throw new Win32Exception(error,"PipeServerIdentityUnavailable");return pid;}
         public void Dispose()=>Stream.Dispose();
     }
 }

@@ -150,7 +150,7 @@ public sealed class SignedPolicyManifestSource(string manifestPath, string pinne
             var appSigner = await trust.GetTrustedSignerThumbprintAsync(app, appStream, ct).ConfigureAwait(false);
             var actual = service.GetProperty("signerThumbprint").GetString() ?? throw new InvalidDataException("ServiceSignerMissing");
             if (!SameSigner(appSigner, actual) || !string.IsNullOrWhiteSpace(pinnedManifestSigner) && !SameSigner(appSigner, pinnedManifestSigner)) throw new InvalidDataException("SignerMismatch");
-            var policy = new ServiceTrustPolicy(ServerTrustVerifier.CanonicalServicePath(), hash, actual); return new Retained(stream, policy);
+            return new Retained(stream, new ServiceTrustPolicy(ServerTrustVerifier.CanonicalServicePath(), hash, actual));
         } catch { stream.Dispose(); throw; }
     }
     private static void Exact(System.Text.Json.JsonElement element, params string[] names)
