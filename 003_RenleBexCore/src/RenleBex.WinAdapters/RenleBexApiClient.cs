@@ -245,16 +245,16 @@ public sealed class RenleBexApiClient : IGamingControlPlaneClient, IDisposable
                 ?? throw new JsonException("Missing gaming server ID.");
             if (!serverIds.Add(serverId)) throw new JsonException("Duplicate gaming candidate.");
             ImmutableArray<GamingProbeReflector>.Builder reflectors = ImmutableArray.CreateBuilder<GamingProbeReflector>();
-            foreach (JsonElement item2 in item.GetProperty("reflectors").EnumerateArray())
+            foreach (JsonElement reflector in item.GetProperty("reflectors").EnumerateArray())
             {
-                string? reflectorServerId = item2.GetProperty("server_id").GetString();
+                string? reflectorServerId = reflector.GetProperty("server_id").GetString();
                 if (!string.Equals(reflectorServerId, serverId, StringComparison.Ordinal))
                     throw new JsonException("Gaming reflector is bound to another server.");
                 reflectors.Add(new GamingProbeReflector(
-                    item2.GetProperty("id").GetString()!, reflectorServerId!,
-                    item2.GetProperty("host").GetString()!, item2.GetProperty("port").GetInt32(),
-                    ParseProbeProtocol(item2.GetProperty("protocol").GetString()),
-                    ParseProbeAddressFamily(item2.GetProperty("address_family").GetString())));
+                    reflector.GetProperty("id").GetString()!, reflectorServerId!,
+                    reflector.GetProperty("host").GetString()!, reflector.GetProperty("port").GetInt32(),
+                    ParseProbeProtocol(reflector.GetProperty("protocol").GetString()),
+                    ParseProbeAddressFamily(reflector.GetProperty("address_family").GetString())));
             }
             if (reflectors.Count == 0) throw new JsonException("Gaming candidate has no reflector.");
             candidates.Add(new GamingCandidate(serverId, item.GetProperty("name").GetString()!,
