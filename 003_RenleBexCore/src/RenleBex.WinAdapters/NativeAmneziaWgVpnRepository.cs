@@ -75,7 +75,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
             // Mobile repositories compile against the same contract but cannot
             // reference this assembly or create Windows firewall/process state.
             gamingCoordinator = new GamingAccelerationCoordinator(
-                reflector: client,
+                controlPlane: client,
                 knownNodeResolver: InstalledProbePlanTrust.Load(AppContext.BaseDirectory),
                 planRevisionGate: new CredentialProbePlanRevisionGate(secureCredentials),
                 diagnosticsSource: new OwnedReflectorDiagnosticsSource());

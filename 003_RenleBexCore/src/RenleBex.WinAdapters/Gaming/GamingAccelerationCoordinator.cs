@@ -24,19 +24,19 @@ internal interface IGamingAccelerationCoordinator
 // accept and the session lock.
 internal sealed class GamingAccelerationCoordinator : IGamingAccelerationCoordinator
 {
-    private readonly IGamingControlPlaneClient reflector;
+    private readonly IGamingControlPlaneClient controlPlane;
     private readonly InstalledProbePlanTrust knownNodeResolver;
     private readonly PassiveDiagnosticsOrchestrator orchestrator;
     private readonly GamingNodeScorer scorer = new();
     private readonly GamingSessionNodeLock nodeLock = new();
 
     public GamingAccelerationCoordinator(
-        IGamingControlPlaneClient reflector,
+        IGamingControlPlaneClient controlPlane,
         InstalledProbePlanTrust knownNodeResolver,
         IProbePlanRevisionGate planRevisionGate,
         IReadOnlyDiagnosticsSource diagnosticsSource)
     {
-        this.reflector = reflector;
+        this.controlPlane = controlPlane;
         this.knownNodeResolver = knownNodeResolver;
         orchestrator = new PassiveDiagnosticsOrchestrator(
             knownNodeResolver.Verifier, planRevisionGate, [diagnosticsSource], () => DateTimeOffset.UtcNow);
@@ -44,8 +44,8 @@ internal sealed class GamingAccelerationCoordinator : IGamingAccelerationCoordin
 
     public async Task<GamingNodeSelectionDecision> SelectAndLockAsync(long deviceId, string sessionId, CancellationToken ct)
     {
-        GamingCandidateSnapshot candidates = await reflector.GetGamingCandidatesAsync(deviceId, ct).ConfigureAwait(false);
-        DownloadedProbePlan downloaded = await reflector.IssueProbePlanAsync(deviceId, candidates.SnapshotSha256, ct).ConfigureAwait(false);
+        GamingCandidateSnapshot candidates = await controlPlane.GetGamingCandidatesAsync(deviceId, ct).ConfigureAwait(false);
+        DownloadedProbePlan downloaded = await controlPlane.IssueProbePlanAsync(deviceId, candidates.SnapshotSha256, ct).ConfigureAwait(false);
         ProbePlan plan = downloaded.Envelope.Plan;
         // Fail closed before any probe leaves this machine: every target must
         // be an installed known node.
@@ -53,7 +53,7 @@ internal sealed class GamingAccelerationCoordinator : IGamingAccelerationCoordin
 
         DiagnosticsSnapshot snapshot = await orchestrator.CaptureAsync(
             downloaded.Envelope, sessionId, DiagnosticPhase.PreConnect, ct).ConfigureAwait(false);
-        await reflector.AcceptProbePlanAsync(deviceId, plan.Revision, downloaded.EnvelopeSha256, ct).ConfigureAwait(false);
+        await controlPlane.AcceptProbePlanAsync(deviceId, plan.Revision, downloaded.EnvelopeSha256, ct).ConfigureAwait(false);
 
         DateTimeOffset now = DateTimeOffset.UtcNow;
         var ranks = candidates.Candidates.ToDictionary(
@@ -61,14 +61,14 @@ internal sealed class GamingAccelerationCoordinator : IGamingAccelerationCoordin
         var measurements = GamingMeasurementAssembler.Assemble(plan, snapshot, ranks, now);
         GamingNodeSelectionDecision decision = scorer.Select(
             measurements, now, sessionId, plan.Revision, downloaded.EnvelopeSha256);
-        await reflector.LockGamingSessionAsync(deviceId, decision, ct).ConfigureAwait(false);
+        await controlPlane.LockGamingSessionAsync(deviceId, decision, ct).ConfigureAwait(false);
         nodeLock.Commit(decision);
         return decision;
     }
 
     public async Task TerminateAsync(long deviceId, string sessionId, CancellationToken ct)
     {
-        await reflector.TerminateGamingSessionAsync(deviceId, sessionId, ct).ConfigureAwait(false);
+        await controlPlane.TerminateGamingSessionAsync(deviceId, sessionId, ct).ConfigureAwait(false);
         if (nodeLock.Current?.SessionId == sessionId) nodeLock.Clear(sessionId);
     }
 }
