@@ -700,8 +700,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
                 await ObserveWorkerAsync(observedWorker);
             }
 
-            var cleaned = await TryUninstallAsync();
-            if (!cleaned)
+            if (!await TryUninstallAsync())
             {
                 CommitOwned(
                     operationId,
@@ -886,8 +885,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
         try
         {
             using var document = System.Text.Json.JsonDocument.Parse(peer.SignedTransportProfileJson);
-            var profile = document.RootElement.GetProperty("profile");
-            var bound = profile.GetProperty("server_id").GetString();
+            var bound = document.RootElement.GetProperty("profile").GetProperty("server_id").GetString();
             if (!string.Equals(bound, expectedServerId, StringComparison.Ordinal))
             {
                 throw new InvalidDataException("Signed transport profile does not bind the measured winner.");
@@ -945,8 +943,7 @@ public sealed class NativeAmneziaWgVpnRepository : IVpnRepository, IDisposable, 
 
     private (string priv, string pub) EnsureKeyPair() => credentials.GetOrCreateDeviceKeyPair(static () =>
     {
-        var algorithm = KeyAgreementAlgorithm.X25519;
-        using var key = Key.Create(algorithm, new KeyCreationParameters
+        using var key = Key.Create(KeyAgreementAlgorithm.X25519, new KeyCreationParameters
         {
             ExportPolicy = KeyExportPolicies.AllowPlaintextExport
         });

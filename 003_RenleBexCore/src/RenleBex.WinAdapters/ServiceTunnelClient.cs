@@ -64,8 +64,8 @@ internal sealed class ServiceTunnelClient : INativeServiceOwnedTunnel, INativeVp
             new WindowsPrivilegedPathVerifier(),
             new SignedPolicyManifestSource(policyPath, configuredSigner, fileTrust),
             new WindowsArtifactTrustVerifier(fileTrust));
-        var inner = new PrivilegedServiceClient(new WindowsNamedPipeConnector(), verifier, null, null);
-        return new ServiceTunnelClient(new ProtocolClientAdapter(inner));
+        return new ServiceTunnelClient(new ProtocolClientAdapter(
+            new PrivilegedServiceClient(new WindowsNamedPipeConnector(), verifier, null, null)));
     }
 
     public async Task InstallAndStartAsync(TunnelConfig config, CancellationToken ct)
