@@ -11,7 +11,7 @@ public sealed record DiagnosticsSnapshot(
 {
     public void Validate(DateTimeOffset now)
     {
-        if (!Enum.IsDefined(EffectiveMode) || (int)EffectiveMode != 0)
+        if (!Enum.IsDefined(EffectiveMode) || EffectiveMode != TrafficMode.FullVpn)
             throw new ArgumentException("Phase-1 diagnostics require Full VPN as the effective mode.");
         if (SchemaVersion != 1) throw new ArgumentException("Unsupported diagnostics schema.");
         if (string.IsNullOrWhiteSpace(SessionId) || SessionId.Length > 64)
