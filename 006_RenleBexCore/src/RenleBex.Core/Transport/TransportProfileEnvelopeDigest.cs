@@ -15,7 +15,6 @@ public static class TransportProfileEnvelopeDigest
         TransportProfileCanonicalEncoding.WriteBytes(stream, Encoding.UTF8.GetBytes(Domain));
         TransportProfileCanonicalEncoding.WriteBytes(stream, canonical);
         TransportProfileCanonicalEncoding.WriteBytes(stream, signature);
-        var hash = SHA256.HashData(stream.ToArray());
-        return Convert.ToHexString(hash).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(stream.ToArray())).ToLowerInvariant();
     }
 }

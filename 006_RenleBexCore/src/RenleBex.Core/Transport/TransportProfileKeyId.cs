@@ -6,7 +6,6 @@ public static class TransportProfileKeyId
 {
     public static string FromSubjectPublicKeyInfo(ReadOnlySpan<byte> subjectPublicKeyInfo)
     {
-        var hash = SHA256.HashData(subjectPublicKeyInfo);
-        return Convert.ToHexString(hash).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(subjectPublicKeyInfo)).ToLowerInvariant();
     }
 }
