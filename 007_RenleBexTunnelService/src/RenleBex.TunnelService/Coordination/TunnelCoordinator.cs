@@ -230,7 +230,7 @@ public sealed class TunnelCoordinator : ICoordinatorCommands, ICoordinatorLifecy
         if (state.Phase != RuntimePhase.Clean || activeConnect is not null)
         { command.ClearPayload(); command.Complete(CoordinatorResult.Failed(state.Phase.ToString(), "CleanupRequired")); return; }
         var nextGeneration = Interlocked.Increment(ref generation);
-        var installing = new RuntimeState(1, RuntimePhase.Installing, command.RequestId, nextGeneration, command.Owner, null, null, RetryCount: 0, FailureCode: null, UpdatedAtUtc: clock.UtcNow);
+        var installing = new RuntimeState(RuntimeState.CurrentVersion, RuntimePhase.Installing, command.RequestId, nextGeneration, command.Owner, null, null, RetryCount: 0, FailureCode: null, UpdatedAtUtc: clock.UtcNow);
         try { await stateStore.SaveAsync(installing, command.RequestCancellation).ConfigureAwait(false); state = installing; }
         catch { command.ClearPayload(); state = RuntimeState.FailClosed("InstallingStateWriteFailed", clock.UtcNow) with { Generation = nextGeneration }; command.Complete(CoordinatorResult.Failed("CleanupFailed", "StateWriteFailed")); return; }
 
