@@ -58,8 +58,7 @@ public sealed class RuntimeStateStore : IRuntimeStateStore
         {
             RuntimeStateFileSecurity.ValidateExistingComponents(fullPath);
             RuntimeStateFileSecurity.VerifySecureFile(fullPath);
-            var file = new FileInfo(fullPath);
-            if (file.Length is < 2 or > MaxBytes) return RuntimeState.FailClosed("StateFileInvalid", clock.UtcNow);
+            if (new FileInfo(fullPath).Length is < 2 or > MaxBytes) return RuntimeState.FailClosed("StateFileInvalid", clock.UtcNow);
             bytes = await File.ReadAllBytesAsync(fullPath, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)

@@ -398,8 +398,7 @@ public sealed class WindowsProcessInspector : IProcessInspector
         private static ClientLogonType ReadLogonType(SafeAccessTokenHandle token)
         {
             using var statistics = Native.TokenInfo(token, 10 /* TokenStatistics */);
-            var tokenStats = Marshal.PtrToStructure<Native.TokenStatisticsData>(statistics.DangerousGetHandle());
-            var authenticationId = tokenStats.AuthenticationId;
+            var authenticationId = Marshal.PtrToStructure<Native.TokenStatisticsData>(statistics.DangerousGetHandle()).AuthenticationId;
             var status = Native.LsaGetLogonSessionData(ref authenticationId, out var logonData);
             if (status != 0 || logonData == IntPtr.Zero)
             {

@@ -95,8 +95,7 @@ internal static class InstalledPathSecurity
         {
             if (rule.AccessControlType != AccessControlType.Allow || rule.PropagationFlags.HasFlag(PropagationFlags.InheritOnly) ||
                 rule.IdentityReference is not SecurityIdentifier sid || IsTrusted(sid)) continue;
-            var rights = (int)rule.FileSystemRights;
-            if ((rule.FileSystemRights & WriteRights) != 0 || (rights & (GenericWrite | GenericAll)) != 0) return false;
+            if ((rule.FileSystemRights & WriteRights) != 0 || ((int)rule.FileSystemRights & (GenericWrite | GenericAll)) != 0) return false;
         }
         return true;
     }
