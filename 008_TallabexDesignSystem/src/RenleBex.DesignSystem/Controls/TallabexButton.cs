@@ -1,5 +1,4 @@
 using Colors = Microsoft.UI.Colors;
-using TallabexApplication = Microsoft.UI.Xaml.Application;
 using Thickness = Microsoft.UI.Xaml.Thickness;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -60,7 +59,7 @@ public sealed class TallabexButton : global::Microsoft.UI.Xaml.Controls.Button
     private static Brush? ResourceBrush(string? key)
     {
         return key is not null
-            ? TallabexApplication.Current?.Resources[key] as Brush
+            ? Application.Current?.Resources[key] as Brush
             : new SolidColorBrush(Colors.Transparent);
     }
 }
