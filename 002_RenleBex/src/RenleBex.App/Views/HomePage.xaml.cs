@@ -140,9 +140,9 @@ public sealed partial class HomePage : Page
             ? Visibility.Collapsed
             : Visibility.Visible;
 
-        var presentedState = ConnectionStatePresentation.Present(ViewModel.State.ConnectionState).Action;
+        var presentedAction = ConnectionStatePresentation.Present(ViewModel.State.ConnectionState).Action;
         HeroStatus.IsEnabled = presentation is null ||
-            presentedState is ConnectionAction.Retry or ConnectionAction.Disconnect;
+            presentedAction is ConnectionAction.Retry or ConnectionAction.Disconnect;
 
         if (presentation is null) return;
 
