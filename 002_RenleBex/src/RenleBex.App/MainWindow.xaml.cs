@@ -56,8 +56,7 @@ public sealed partial class MainWindow : Window
             tray.Dispose();
             await ((App)Application.Current).DisconnectForShutdownAsync();
         };
-        var app = (App)Application.Current;
-        ContentFrame.Navigate(app.VpnRepository.Current.AccessRequirement == AccessRequirement.AuthenticationRequired
+        ContentFrame.Navigate(((App)Application.Current).VpnRepository.Current.AccessRequirement == AccessRequirement.AuthenticationRequired
             ? typeof(LoginPage)
             : typeof(HomePage));
     }
