@@ -61,10 +61,10 @@ public sealed class AppViewModelJobTests
         bool authenticated = false;
         login.Authenticated += (_, _) => authenticated = true;
         await login.SubmitFromEnterAsync();
-        Assert.Equal((null, Visibility.Collapsed), (login.ErrorMessage, login.HasError));
+        Assert.Equal((null, Visibility.Collapsed), (login.ErrorMessage, login.ErrorVisibility));
         login.SetEmail($" {Email} ");
         login.SetPassword("wrong");
-        Assert.Equal(Visibility.Collapsed, login.HasError);
+        Assert.Equal(Visibility.Collapsed, login.ErrorVisibility);
         await login.SubmitAsync();
         Assert.Equal(("Invalid email or password.", false), (login.ErrorMessage, authenticated));
         login.SetPassword(Password);

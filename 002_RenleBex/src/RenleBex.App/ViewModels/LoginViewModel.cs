@@ -41,7 +41,7 @@ public sealed class LoginViewModel : INotifyPropertyChanged, IDisposable
     public bool IsAuthenticated => isAuthenticated();
     public bool IsNotSubmitting => !isSubmitting;
     public string? ErrorMessage => errorMessage;
-    public Visibility HasError => errorMessage is null ? Visibility.Collapsed : Visibility.Visible;
+    public Visibility ErrorVisibility => errorMessage is null ? Visibility.Collapsed : Visibility.Visible;
     public string SubmitLabel => isSubmitting ? "Signing in…" : "Sign in";
     public bool CanSubmit => !isSubmitting
         && !string.IsNullOrWhiteSpace(email)
