@@ -125,9 +125,9 @@ public sealed class RealityOperationsTests
         Assert.Equal("DirectRealityForbidden", (await commands.ConnectAsync(Guid.NewGuid(), new("{}"), owner, default)).ErrorCode);
 
         // xray dies under a Running record: status reports and persists CleanupFailed.
-        using var xray = Process.GetProcessById(rig.XrayPid()!.Value);
-        xray.Kill(true);
-        xray.WaitForExit();
+        var xrayPid = rig.XrayPid()!.Value;
+        Process.GetProcessById(xrayPid).Kill(true);
+        Assert.True(Exited(xrayPid));
         var failed = await commands.StatusAsync(owner, default);
         Assert.Equal(("CleanupFailed", true), (failed.Status, failed.FailureStatePersisted));
         Assert.True((await commands.DisconnectAsync(owner, default)).Success);
